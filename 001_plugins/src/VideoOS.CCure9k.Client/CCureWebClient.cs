@@ -21,7 +21,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using VideoOS.CCure9k.Client.Exceptions;
-using VideoOS.CCure9k.Client.Extensions;
 using VideoOS.CCure9k.Client.Model;
 
 namespace VideoOS.CCure9k.Client
@@ -64,7 +63,7 @@ namespace VideoOS.CCure9k.Client
                                                                                       return sslPolicyErrors == SslPolicyErrors.None;
                                                                                   };
         }
-        public CCureWebClient(string hostname, string username, string password, int port, bool useHttps, string clientID, params string[] subscriptionObjectTypes) {
+        public CCureWebClient(string hostname, string username, string password, int port, bool useHttps, string clientID = null, params string[] subscriptionObjectTypes) {
             var uriBuilder = new UriBuilder();
             uriBuilder.Scheme = useHttps ? Uri.UriSchemeHttps : Uri.UriSchemeHttp;
             uriBuilder.Port = port;
@@ -429,6 +428,7 @@ namespace VideoOS.CCure9k.Client
             request.PageSize = 100;
 
             var totalCount = await QueryObjectCountAsync(request);
+            request.CountOnly = null; // the count set it; the pages must not ask for a count
             if (totalCount > 0) {
                 bool hasMorePages;
                 do {

@@ -1,0 +1,64 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using VideoOS.CCure9k.Client;
+
+namespace VideoOS.CCure9k.Client.Tests
+{
+    /// <summary>
+    /// Starts the victorWebService stand-in on a free loopback port, at the web service version asked for.
+    /// </summary>
+    public sealed class VictorWebServiceHost : IAsyncDisposable
+    {
+        public const string V1 = "4.0.0000.0000";
+        public const string V2 = "5.0.3041.3040";
+        public const string UserName = "ccureadmin";
+        public const string Password = "ccure-pass";
+
+        private WebApplication _app;
+
+        public int Port { get; private set; }
+        public string Version { get; }
+
+        private VictorWebServiceHost(string version)
+        {
+            Version = version;
+        }
+
+        public static async Task<VictorWebServiceHost> StartAsync(string version = V2, int port = 0)
+        {
+            var host = new VictorWebServiceHost(version);
+            await host.StartAppAsync(port);
+            return host;
+        }
+
+        /// <summary>
+        /// Stops and starts the stand-in again on the same port: every session it held is gone.
+        /// </summary>
+        public async Task RestartAsync()
+        {
+            await _app.StopAsync();
+            await _app.DisposeAsync();
+            await StartAppAsync(Port);
+        }
+
+        private async Task StartAppAsync(int port)
+        {
+            _app = VictorWebService.Program.Build(new[] { "--urls", $"http://127.0.0.1:{port}", "--WebServiceVersion", Version });
+            await _app.StartAsync();
+            Port = new Uri(_app.Urls.First()).Port;
+        }
+
+        public CCureWebClient CreateClient(string password = Password, params string[] objectTypes)
+        {
+            return new CCureWebClient("127.0.0.1", UserName, password, Port, false, "unregistered-client-id", objectTypes);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await _app.StopAsync();
+            await _app.DisposeAsync();
+        }
+    }
+}
