@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace VictorWebService
@@ -133,6 +134,37 @@ namespace VictorWebService
             }
 
             return (target, effect.StateCode);
+        }
+
+        /// <summary>
+        /// The journal notification of an object whose state changed, as CCure journals it.
+        /// </summary>
+        public static JObject ObjectChangedState(JObject target, string stateCode)
+        {
+            var xml = new XElement("LogMessage",
+                                   new XElement("MessageType", "ObjectChangedState"),
+                                   new XElement("StateCode", stateCode),
+                                   new XElement("PrimaryObjectName", (string) target["Name"]));
+            return new JObject {
+                                   ["MessageType"] = CrossFire + "LogMessageFormats.ObjectChangedState",
+                                   ["XmlMessage"] = xml.ToString(SaveOptions.DisableFormatting),
+                                   ["MessageObjects"] = new JArray(target.DeepClone()),
+                                   ["TimeStamp"] = DateTime.UtcNow
+                               };
+        }
+
+        /// <summary>
+        /// Completes a journal notification handed in from outside: each message object named by ClassType and ObjectID
+        /// becomes the site's object, and the time stamp is now unless it has one.
+        /// </summary>
+        public JObject Complete(JObject notification)
+        {
+            if (notification["MessageObjects"] is JArray objects) {
+                notification["MessageObjects"] = new JArray(objects.Select(o => (JToken) Find((string) o["ClassType"], (int?) o["ObjectID"] ?? 0)?.DeepClone() ?? o));
+            }
+
+            notification["TimeStamp"] = notification["TimeStamp"] ?? DateTime.UtcNow;
+            return notification;
         }
 
         /// <summary>

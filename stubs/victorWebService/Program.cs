@@ -1,7 +1,10 @@
 // Stand-in for CCure 9000's victorWebService (REST), which can't be had here.
 // Settings (command line or environment): --urls (default http://127.0.0.1:5080), --WebServiceVersion (default 5.0.3041.3040;
 // below it the client uses API v1), --DataFile (default victorWebService.json beside the program).
+// Notifications go out over the SignalR 2 hub "notificationhub" at victorWebService/signalr; POST /stand-in/journal hands it
+// a journal notification (as a door controller or reader reports it) to broadcast.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -12,6 +15,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SignalR2Server;
 
 namespace VictorWebService
 {
@@ -36,6 +40,8 @@ namespace VictorWebService
             string version = config["WebServiceVersion"] ?? "5.0.3041.3040";
 
             var app = builder.Build();
+            var hub = new HubEndpoint("notificationhub");
+            MapNotificationHub(app, hub, site);
             var api = app.MapGroup("/victorWebService/api");
 
             api.MapGet("/Generic/Versions", () => {
@@ -89,7 +95,8 @@ namespace VictorWebService
                                                           properties.TryGetValue("TargetType", out string targetType);
                                                           properties.TryGetValue("TargetID", out string targetId);
                                                           return Guard(() => {
-                                                                           site.ExecuteAction(actionTypeFullName, targetType, int.Parse(targetId ?? "0"));
+                                                                           var changed = site.ExecuteAction(actionTypeFullName, targetType, int.Parse(targetId ?? "0"));
+                                                                           PublishJournal(hub, CCureSite.ObjectChangedState(changed.Target, changed.StateCode));
                                                                            return Results.Ok();
                                                                        });
                                                       });
@@ -107,12 +114,49 @@ namespace VictorWebService
             secured.MapPost("/Objects/Persist", async (HttpContext context) => {
                                                     var form = await context.Request.ReadFormAsync();
                                                     return Guard(() => {
-                                                                     site.Persist(form["Type"], form["PropertyNames"].ToList(), form["PropertyValues"].ToList());
+                                                                     var created = site.Persist(form["Type"], form["PropertyNames"].ToList(), form["PropertyValues"].ToList());
+                                                                     var message = new JObject {
+                                                                                                   ["NotificationType"] = "ObjectCreated",
+                                                                                                   ["NotificationDSO"] = new JObject { ["ObjectID"] = created["ObjectID"], ["Name"] = created["Name"], ["ClassType"] = created["ClassType"] }
+                                                                                               };
+                                                                     hub.Invoke(hub.Connections.Where(c => c.Items.TryGetValue("objectTypes", out var types)
+                                                                                                          && ((ConcurrentDictionary<string, bool>) types).ContainsKey((string) created["ClassType"])),
+                                                                                "notifyMessages", message);
                                                                      return Results.Ok();
                                                                  });
                                                 });
 
+            app.MapPost("/stand-in/journal", async (HttpContext context) => {
+                                                   var notification = JObject.Parse(await new StreamReader(context.Request.Body).ReadToEndAsync());
+                                                   PublishJournal(hub, site.Complete(notification));
+                                                   return Results.Ok();
+                                               });
+
             return app;
+        }
+
+        private static void MapNotificationHub(WebApplication app, HubEndpoint hub, CCureSite site)
+        {
+            Func<HubConnectionContext, JArray, string> signedIn = (connection, args) => {
+                                                                       if (!site.IsSignedIn((string) args[0], (string) args[1])) {
+                                                                           throw new UnauthorizedAccessException("Invalid token. Please login again.");
+                                                                       }
+
+                                                                       return (string) args[0];
+                                                                   };
+            hub.On("registerNotifications", (connection, args) => connection.Items["token"] = signedIn(connection, args));
+            hub.On("journalNotifications", (connection, args) => connection.Items["journal"] = signedIn(connection, args));
+            hub.On("objectNotifications", (connection, args) => {
+                                              signedIn(connection, args);
+                                              var types = (ConcurrentDictionary<string, bool>) connection.Items.GetOrAdd("objectTypes", _ => new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase));
+                                              return types[(string) args[2]] = true;
+                                          });
+            hub.Map(app, "/victorWebService/signalr");
+        }
+
+        private static void PublishJournal(HubEndpoint hub, JObject notification)
+        {
+            hub.Invoke(hub.Connections.Where(c => c.Items.ContainsKey("journal")), "notifyJournal", new JObject { ["Notification"] = notification });
         }
 
         private static IResult Json(object value)
