@@ -1,6 +1,8 @@
 // Stand-in for Calbevia.DotNet.Extensions, the maker's extension methods, which can't be had here.
 // Only the members that this project calls.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Calbevia.DotNet.Logging;
@@ -16,6 +18,23 @@ namespace Calbevia.DotNet.Extensions
         public static void LogUnexpectedException(this Exception exception, ILog logger, string message)
         {
             logger?.Error(exception, "{0}", message);
+        }
+    }
+
+    public static class EnumerableExtensions
+    {
+        /// <summary>
+        /// Whether two sequences hold equal items in the same order, by the given comparison; two null sequences are equal.
+        /// </summary>
+        public static bool Equals<T>(this IEnumerable<T> first, IEnumerable<T> second, Func<T, T, bool> equals)
+        {
+            if (first == null || second == null) {
+                return first == null && second == null;
+            }
+
+            var left = first.ToList();
+            var right = second.ToList();
+            return left.Count == right.Count && left.Zip(right, equals).All(same => same);
         }
     }
 

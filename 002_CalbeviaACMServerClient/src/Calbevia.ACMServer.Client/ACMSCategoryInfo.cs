@@ -32,7 +32,8 @@ namespace Calbevia.ACMServer.Plugins
 			/// <summary>
 			/// The UnitType is created by adding the StateType to the ServerType.
 			/// </summary>
-			UnitType = 4 
+			UnitType = 4,
+			MonitorOnly
 		}
 
 		/// <summary>

@@ -14,7 +14,7 @@ using System.Collections;
 using Calbevia.ACMServer.Plugins;
 using Calbevia.DotNet.Net;
 using Calbevia.DotNet.Extensions;
-using Calbevia.ACMServer.MipPlugin.Helpers;
+using VideoOS.CCure9k.Client;
 using Microsoft.AspNet.SignalR.Client;
 using Calbevia.DotNet.Logging;
 using System.Diagnostics;
