@@ -19,6 +19,24 @@ namespace Calbevia.DotNet.Extensions
         {
             logger?.Error(exception, "{0}", message);
         }
+
+        /// <summary>
+        /// The messages of an exception and of its inner exceptions, one a line.
+        /// </summary>
+        public static string FlattenMessage(this Exception exception)
+        {
+            var messages = new List<string>();
+            for (var current = exception; current != null; current = current.InnerException) {
+                if (current is AggregateException aggregate && aggregate.InnerExceptions.Count > 1) {
+                    messages.AddRange(aggregate.InnerExceptions.Select(inner => inner.FlattenMessage()));
+                    break;
+                }
+
+                messages.Add(current.Message);
+            }
+
+            return string.Join(Environment.NewLine, messages.Distinct());
+        }
     }
 
     public static class EnumerableExtensions

@@ -1,5 +1,4 @@
 using Calbevia.ACMServer.Plugins;
-using Calbevia.ACMServer.PluginTools.ManualCommand;
 using Calbevia.DotNet.Extensions;
 using Calbevia.DotNet.Logging;
 using System;
@@ -7,8 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using CCure9kAcmServerPlugin.Identifiers;
-using CCure9kAcmServerPlugin.VideoSystem;
-using CCure9kAcmServerPlugin.VideoSystemPermissions;
 using VideoOS.ACMServer.Plugin.Configuration;
 using VideoOS.CCure9k.Client;
 using CCure9kAcmServerPlugin.Managers;

@@ -1,6 +1,5 @@
 using Calbevia.ACMServer.Plugins;
 using System;
-using CCure9kAcmServerPlugin.VideoSystemPermissions;
 using VideoOS.CCure9k.Client;
 using Calbevia.ACMServer.Permissions.Common;
 using Calbevia.ACMServer.PluginTools.ConnectionProfile;

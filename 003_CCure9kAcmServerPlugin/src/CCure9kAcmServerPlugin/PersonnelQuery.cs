@@ -6,9 +6,7 @@ using VideoOS.CCure9k.Client.Model;
 using VideoOS.CCure9k.Client;
 using VideoOS.ACMServer.Plugin.Configuration;
 using CCure9kAcmServerPlugin;
-using Calbevia.ACMServer.Plugins.CommandPlugin;
 using CCure9kAcmServerPlugin.Identifiers;
-using VideoOS.CCure9k.Client.Builders;
 
 namespace CCure9kAcmServerPlugin
 {

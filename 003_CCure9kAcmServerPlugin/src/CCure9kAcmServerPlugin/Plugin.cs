@@ -253,6 +253,16 @@ namespace CCure9kAcmServerPlugin
         }
 
         /// <summary>
+        /// Creates the system with the given id and registers it in SystemsById.
+        /// </summary>
+        public override Guid CreateSystem(Guid systemId)
+        {
+            Logger.Trace("Plugin.CreateSystem({0})", systemId);
+            m_systemsById.GetOrAdd(systemId, id => new AcSystem(id));
+            return systemId;
+        }
+
+        /// <summary>
         /// Closes all systems and does any additional clean-up.
         /// </summary>
         public override void Close()

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using Constants = CCure9kAcmServerPlugin.Identifiers.StateTypeIdentifier;
+using CCure9kAcmServerPlugin.Identifiers;
 
 using Calbevia.ACMServer.Plugins;
 
@@ -27,7 +27,7 @@ namespace CCure9kAcmServerPlugin.Configuration
                     Name = "Controller",
                     IconKey = Constants.Icons.Controller_Online,
                     Categories = null,
-                    StateTypeIds = new string[] { Constants.StateTypeControllerOfflineId, Constants.StateTypeControllerOnlineId }
+                    StateTypeIds = new string[] { StateTypeIdentifier.StateTypeControllerOfflineId, StateTypeIdentifier.StateTypeControllerOnlineId }
                 }
             );
 
@@ -38,7 +38,7 @@ namespace CCure9kAcmServerPlugin.Configuration
                     Name = "Door",
                     IconKey = Constants.Icons.Door_Closed_Locked,
                     Categories = new string[] { ACMSBuiltInUnitTypeCategories.Door },
-                    StateTypeIds = new string[] { Constants.StateTypeControllerOfflineId, Constants.StateTypeDoorClosedId, Constants.StateTypeDoorForcedId, Constants.StateTypeDoorHeldId, Constants.StateTypeDoorLockedId, Constants.StateTypeDoorOpenId, Constants.StateTypeDoorUnlockedId }
+                    StateTypeIds = new string[] { StateTypeIdentifier.StateTypeControllerOfflineId, StateTypeIdentifier.StateTypeDoorClosedId, StateTypeIdentifier.StateTypeDoorForcedId, StateTypeIdentifier.StateTypeDoorHeldId, StateTypeIdentifier.StateTypeDoorLockedId, StateTypeIdentifier.StateTypeDoorOpenId, StateTypeIdentifier.StateTypeDoorUnlockedId }
                 }
             );
 
@@ -49,7 +49,7 @@ namespace CCure9kAcmServerPlugin.Configuration
                     Name = "Reader",
                     IconKey = Constants.Icons.Reader_Online,
                     Categories = new string[] { ACMSBuiltInUnitTypeCategories.AccessPoint },
-                    StateTypeIds = new string[] { Constants.StateTypeControllerOfflineId, Constants.StateTypeReaderOfflineId, Constants.StateTypeReaderOnlineId }
+                    StateTypeIds = new string[] { StateTypeIdentifier.StateTypeControllerOfflineId, StateTypeIdentifier.StateTypeReaderOfflineId, StateTypeIdentifier.StateTypeReaderOnlineId }
                 }
             );
 
@@ -60,7 +60,7 @@ namespace CCure9kAcmServerPlugin.Configuration
                     Name = "Input",
                     IconKey = Constants.Icons.Input_Inactive,
                     Categories = null,
-                    StateTypeIds = new string[] { Constants.StateTypeControllerOfflineId, Constants.StateTypeInputActiveId, Constants.StateTypeInputInactiveId }
+                    StateTypeIds = new string[] { StateTypeIdentifier.StateTypeControllerOfflineId, StateTypeIdentifier.StateTypeInputActiveId, StateTypeIdentifier.StateTypeInputInactiveId }
                 }
             );
 
@@ -71,7 +71,7 @@ namespace CCure9kAcmServerPlugin.Configuration
                     Name = "Output",
                     IconKey = Constants.Icons.Output_Inactive,
                     Categories = null,
-                    StateTypeIds = new string[] { Constants.StateTypeControllerOfflineId, Constants.StateTypeOutputActiveId, Constants.StateTypeOutputInactiveId }
+                    StateTypeIds = new string[] { StateTypeIdentifier.StateTypeControllerOfflineId, StateTypeIdentifier.StateTypeOutputActiveId, StateTypeIdentifier.StateTypeOutputInactiveId }
                 }
             );
         }

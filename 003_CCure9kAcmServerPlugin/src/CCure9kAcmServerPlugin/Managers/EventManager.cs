@@ -1,236 +1,547 @@
-using System;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.Threading;
 using CCure9kAcmServerPlugin.Identifiers;
 using Calbevia.ACMServer.Plugins;
-using Calbevia.ACMServer.PluginTools.EventProcessor;
 using Calbevia.DotNet.Logging;
-using Calbevia.DotNet.Extensions;
-using Calbevia.DotNet.Extensions.Collections;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security;
+using VideoOS.CCure9k.Client;
 using VideoOS.CCure9k.Client.Model;
 
 namespace CCure9kAcmServerPlugin.Managers
 {
-    public class EventManager : ACMSEventManager
+    /// <summary>
+    /// Class to fire event changes in the server.
+    /// </summary>
+    public class EventManager : Calbevia.ACMServer.Plugins.IACMSEventManager
     {
+        private AcSystem _system;
+        private ulong _previousSequenceNumber; // Note: must use consistent thread safety 'lock'.
+        private object _previousSequenceNumberLock = new object();
+        private DateTime MinAllowedFileTime = new DateTime(1601, 1, 1);
+
         private static ILog Logger { get; } = LogManager.GetLogger(typeof(EventManager));
 
-        private long _lastSequenceNumber;
-        private long _lastSequenceNumberPreviousEvent;
-
-        public EventManager(AcSystem acmssys)
-            : base(acmssys)
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="system"></param>
+        public EventManager(AcSystem system)
         {
+            _system = system;
         }
 
-        public void CCureWebClient_OnNotifyJournal(object sender, CCureJournalEvent args)
+        //used to catch the events send by CCureMessages
+        internal void CCureWebClient_OnNotifyMessages(object sender, VideoOS.CCure9k.Client.Model.CCureMessageEvent e)
         {
-            var processedTimestamp = DateTimeOffset.Now;
-
-            var stopWatch = PerformanceTestingStep.Start();
-
-            
-            // Get ACM compatible journal event.
-            var acmsJrnlEvent = args.ToAcms();
-
-            if (acmsJrnlEvent != null)
+            try
             {
-                Logger.Debug("CCureWebClient_OnNotifyJournal() - received '{0}'",
-                    acmsJrnlEvent.ToString());
+                List<Calbevia.ACMServer.Plugins.ACMSCredentialHolder> credentialHolderChanges = new List<Calbevia.ACMServer.Plugins.ACMSCredentialHolder>();
 
-                // Add capture and processing metadata property
-                var capturedTimestamp = args.GetCaptureTime();
-                var capturedDelta = processedTimestamp - capturedTimestamp;
-                var prop = new ACMSProperty(Constants.Properties.Event_PluginCaptureTime, capturedTimestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"));
-                acmsJrnlEvent.Properties.Add(prop);
+                var isPersonnelObject = e?.NotificationDSO?.ClassType == "SoftwareHouse.NextGen.Common.SecurityObjects.Personnel";
 
-                // Processed time.
-                prop = new ACMSProperty(Constants.Properties.Event_PluginProcessedTime, processedTimestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"));
-                acmsJrnlEvent.Properties.Add(prop);
-
-                // Get the current sequence number, and then update it for the next event
-                var seqNum = Interlocked.Increment(ref _lastSequenceNumber);
-                prop = new ACMSProperty(Constants.Properties.Event_PluginProcessedSequenceNumber, seqNum.ToString());
-                acmsJrnlEvent.Properties.Add(prop);
-
-                // Get the current previous sequence number, and then update it for the next event
-                var ptSeqNum = Interlocked.Exchange(ref _lastSequenceNumberPreviousEvent, seqNum);
-                prop = new ACMSProperty(Constants.Properties.Event_PluginProcessedPreviousSequenceNumber, ptSeqNum.ToString());
-                acmsJrnlEvent.Properties.Add(prop);
-
-                // If performance tracing of event processing time is enabled, add the properties
-                if (((AcSystem)ACMSystem).ConfigurationFastAccess.PerformanceMetrics)
+                if(isPersonnelObject)
                 {
-                    stopWatch.Stop();
+                    switch(e.NotificationType)
+                    {
+                        case "ObjectCreated":
+                        case "ObjectChanged":
 
-                    // Capture time
-                    prop = new ACMSProperty(Constants.Properties.Event_PluginCaptureTime, capturedTimestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"));
-                    acmsJrnlEvent.Properties.Add(prop);
+                            Calbevia.ACMServer.Plugins.ACMSCredentialHolder credentialHolder = _system.CredentialHolderManager.GetCredentialHolder(
+                                UnitIdentifier.ToACMSId(e.NotificationDSO.ClassType, e.NotificationDSO.ObjectID));
 
-                    prop = new ACMSProperty(Constants.Properties.Event_PluginProcessedTime,
-                        processedTimestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"));
-                    acmsJrnlEvent.Properties.Add(prop);
+                            if(credentialHolder != null)
+                            {
+                                credentialHolderChanges.Add(credentialHolder);
+                            }
 
-                    // Processing Time
-                    long elapsedTicks = stopWatch.ElapsedTicks;
-                    TimeSpan timeSpan = new TimeSpan(elapsedTicks);
-
-                    prop = new ACMSProperty("Event_PluginRequestedRuntime", timeSpan.ToString());
-                    acmsJrnlEvent.Properties.Add(prop);
-
-                    prop = new ACMSProperty("Event_PluginCaptureToProcessedTimeDelta", capturedDelta.ToString());
-                    acmsJrnlEvent.Properties.Add(prop);
-
-                    Logger.Warn("PerformanceTestingStep.Complete() - stopWatch:{0}", stopWatch.ElapsedDebugInfo());
+                            break;
+                    }
                 }
 
-                Logger.Debug("Creating event:'{0}'", acmsJrnlEvent.ToString());
-
-                ACMSystem.FireAcmsEvent(acmsJrnlEvent);
+                if(credentialHolderChanges.Count > 0)
+                {
+                    Calbevia.ACMServer.Plugins.ACMSSystemEvents.FireCredentialHoldersChanged(_system, credentialHolderChanges);
+                    Logger.Debug(() => $"{credentialHolderChanges.ToPrint()}");
+                }
             }
-            else
+            catch (Exception ex)
             {
-                Logger.Debug("JournalToAcs.ToAcsEvent() returned null");
+                Logger.Error(ex, "An error occured while processing CCure Message Notifications.");
             }
         }
 
-        public void CCureWebClient_OnNotifyMessages(object sender, CCureMessageEvent args)
+        //used to catch the events send by CCureJournals
+        internal void CCureWebClient_OnNotifyJournal(object sender, VideoOS.CCure9k.Client.Model.CCureJournalEvent e)
         {
-            var processedTimestamp = DateTimeOffset.Now;
-
-            var stopWatch = PerformanceTestingStep.Start();
-
-            // Get ACM compatible message event.
-           
-            var acmsMsgEvent = args.ToAcms();
-
-
-            if (acmsMsgEvent != null && args.ClassType == "XFEvent" && acmsMsgEvent.Category.Id == AcSystem.CategoryCCureEventActivated.Id)
+            try
             {
-                var itemTypeId = ItemTypeIdentifier.ItemTypeEvent.ToString();
-                var itemId = EventTypeIdentifier.FromACMSId(acmsMsgEvent.EventType.Id).ToIdentifierKey();
-                var m = new ACMSEventMatch(itemTypeId, itemId);
-                var matches = new[] { new[] { m } };
+                SafeNativeMethods.GetSystemTimePreciseAsFileTime(out long startTime);
 
-                var eventMatchList = new ACMSEventMatchList(matches);
+                List<Calbevia.ACMServer.Plugins.ACMSEvent> lstEvents = new List<Calbevia.ACMServer.Plugins.ACMSEvent>();
+                var performanceProperties = new List<Calbevia.ACMServer.Plugins.ACMSProperty>();
+                List<Calbevia.ACMServer.Plugins.ACMSAlarm> alarmChangedList = null;
+                var eventTime = DateTime.UtcNow;
 
-                Logger.Debug("CCureWebClient_OnNotifyMessages() - setting event match '{0}'",
-                    eventMatchList.ToString());
-                
-                acmsMsgEvent.EventMatchList = eventMatchList;
-            }
+                List<string> relatedCredentialHolderIds = new List<string>();
 
-            if (acmsMsgEvent != null)
-            {
-                Logger.Debug("CCureWebClient_OnNotifyMessages() - received '{0}'",
-                    acmsMsgEvent.ToString());
+                //Get units for event source and the Server
+                UnitIdentifier evtSourceId = ExtractSourceId(e);
+                string sourceOperationableId = evtSourceId?.ToACMSId() ?? Plugin.Instance.AcSystem.ServerOperationableId;
 
-                // Add capture and processing metadata property
-                var capturedTimestamp = args.GetCaptureTime();
-                var capturedDelta = processedTimestamp - capturedTimestamp;
-                var prop = new ACMSProperty(Constants.Properties.Event_PluginCaptureTime, capturedTimestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"));
-                acmsMsgEvent.Properties.Add(prop);
+                string notificationType = null;
 
-                // Processed time.
-                prop = new ACMSProperty(Constants.Properties.Event_PluginProcessedTime, processedTimestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"));
-                acmsMsgEvent.Properties.Add(prop);
+                List<Calbevia.ACMServer.Plugins.ACMSProperty> properties = new List<Calbevia.ACMServer.Plugins.ACMSProperty>();
 
-                // Get the current sequence number, and then update it for the next event
-                var seqNum = Interlocked.Increment(ref _lastSequenceNumber);
-                prop = new ACMSProperty(Constants.Properties.Event_PluginProcessedSequenceNumber, seqNum.ToString());
-                acmsMsgEvent.Properties.Add(prop);
-
-                // Get the current previous sequence number, and then update it for the next event
-                var ptSeqNum = Interlocked.Exchange(ref _lastSequenceNumberPreviousEvent, seqNum);
-                prop = new ACMSProperty(Constants.Properties.Event_PluginProcessedPreviousSequenceNumber, ptSeqNum.ToString());
-                acmsMsgEvent.Properties.Add(prop);
-
-                // If performance tracing of event processing time is enabled, add the properties
-                if (((AcSystem)ACMSystem).ConfigurationFastAccess.PerformanceMetrics)
+                if (e.Notification != null)
                 {
-                    stopWatch.Stop();
+                    string journalType = e.Notification.MessageType;
+                    notificationType = CCureJournalTypes.GetJournalTypeFull(journalType);
+                    string eventTypeAcmsId = EventTypeIdentifier.ToACMSId(notificationType);
 
-                    // Capture time
-                    prop = new ACMSProperty(Constants.Properties.Event_PluginCaptureTime, capturedTimestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"));
-                    acmsMsgEvent.Properties.Add(prop);
+                    if (e.Notification.TimeStamp.HasValue)
+                    {
+                        if (DateTime.Compare(e.Notification.TimeStamp.Value, MinAllowedFileTime) >= 0)
+                        {
+                            eventTime = e.Notification.TimeStamp.Value;
+                        }
+                    }
 
-                    prop = new ACMSProperty(Constants.Properties.Event_PluginProcessedTime,
-                        processedTimestamp.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"));
-                    acmsMsgEvent.Properties.Add(prop);
+                    //apply the event filters
+                    var credentialObjects = e.Notification?
+                        .MessageObjects?
+                        .Where(mo => mo != null)?
+                        .Where(mo => mo?.ClassType == "SoftwareHouse.NextGen.Common.SecurityObjects.Personnel")?
+                        .Select(mo => UnitIdentifier.ToACMSId(mo.ClassType, mo.ObjectID));
 
-                    // Processing Time
-                    long elapsedTicks = stopWatch.ElapsedTicks;
-                    TimeSpan timeSpan = new TimeSpan(elapsedTicks);
+                    if (credentialObjects != null)
+                    {
+                        relatedCredentialHolderIds.AddRange(credentialObjects);
+                    }
 
-                    prop = new ACMSProperty("Event_PluginRequestedRuntime", timeSpan.ToString());
-                    acmsMsgEvent.Properties.Add(prop);
+                    string stateCode = null;
 
-                    prop = new ACMSProperty("Event_PluginCaptureToProcessedTimeDelta", capturedDelta.ToString());
-                    acmsMsgEvent.Properties.Add(prop);
+                    //add notification properties
+                    if (!string.IsNullOrEmpty(e.Notification.XmlMessage))
+                    {
+                        //property 1: PrimaryObjectName
+                        var primaryObjectName = e.Notification.GetPrimaryObjectName();
+                        if (!String.IsNullOrEmpty(primaryObjectName))
+                        {
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = "PrimaryObjectName",
+                                Value = primaryObjectName
+                            });
+                        }
 
-                    // Step names for protocol-to-event elements.
-                    prop = new ACMSProperty("Event_PluginStepNames",
-                        stopWatch.ElapsedMilliseconds.Keys.ToDelimitedString("\r\n"));
-                    acmsMsgEvent.Properties.Add(prop);
+                        //property 2: SecondaryObjectName
+                        var secondaryObjectName = e.Notification.GetSecondaryObjectName();
+                        if (!String.IsNullOrEmpty(secondaryObjectName))
+                        {
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = "SecondaryObjectName",
+                                Value = secondaryObjectName
+                            });
+                        }
 
-                    prop = new ACMSProperty("Event_PluginStepTimings",
-                        stopWatch.ElapsedMilliseconds.Values.ToDelimitedString("\r\n"));
-                    acmsMsgEvent.Properties.Add(prop);
+                        //property 3: StateCode
+                        stateCode = e.Notification.GetStateCode();
+                        if (!String.IsNullOrEmpty(stateCode))
+                        {
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = "StateCode",
+                                Value = stateCode
+                            });
+                        }
 
-                    Logger.Warn("PerformanceTestingStep.Complete() - stopWatch:{0}", stopWatch.ElapsedDebugInfo());
+                        //property 4: DoorUnused
+                        var doorUnused = e.Notification.IsDoorUnused();
+                        if (doorUnused)
+                        {
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = "DoorUnused",
+                                Value = "true"
+                            });
+                        }
+
+                        //property 5: Direction
+                        var direction = e.Notification.GetDirection();
+                        if (!String.IsNullOrEmpty(direction))
+                        {
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = "Direction",
+                                Value = direction
+                            });
+                        }
+
+                        //property 6: AdmitCode
+                        var admitCode = e.Notification.GetAdmitCode();
+                        if (!String.IsNullOrEmpty(admitCode))
+                        {
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = "AdmitCode",
+                                Value = admitCode
+                            });
+                        }
+
+                        //property 7: Cards
+                        var cards = e.Notification.GetCards();
+                        if (!String.IsNullOrEmpty(cards))
+                        {
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = "CardNumbers",
+                                Value = cards
+                            });
+                        }
+
+                        //property 8: ActivityCode
+                        var activityCode = e.Notification.GetActivityCode();
+                        if (!String.IsNullOrEmpty(activityCode))
+                        {
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = "ActivityCode",
+                                Value = activityCode
+                            });
+                        }
+
+                        //property 99: XmlMessage
+                        properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                        {
+                            Key = "XmlMessage",
+                            Value = e.Notification.XmlMessage
+                        });
+                    }
+
+                    //add notification properties - hidden
+                    if (e.Notification.ActionType != null)
+                    {
+                        properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                        {
+                            Key = "ActionType",
+                            Value = e.Notification.ActionType.ToString()
+                        });
+                    }
+                    if (!String.IsNullOrEmpty(e.Notification.IncidentGuid))
+                    {
+                        if (!Guid.TryParse(e.Notification.IncidentGuid, out Guid incidentGuid) || incidentGuid != Guid.Empty)
+                        {
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = "IncidentGuid",
+                                Value = e.Notification.IncidentGuid
+                            });
+                        }
+                    }
+
+                    if (_system.Properties?.DiagnosticsPerformanceMetricsEnabled ?? false)
+                    {
+                        try
+                        {
+                            // Add additional event properties for performance diagnostics.
+                            ulong previousSequenceNumber;
+                            ulong sequenceNumber;
+                            lock (_previousSequenceNumberLock)
+                            {
+                                previousSequenceNumber = _previousSequenceNumber;
+                                sequenceNumber = ++_previousSequenceNumber;
+                            }
+
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = Constants.Properties.Event_PluginProcessedSequenceNumber,
+                                Value = sequenceNumber.ToString()
+                            });
+
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = Constants.Properties.Event_PluginProcessedPreviousSequenceNumber,
+                                Value = previousSequenceNumber.ToString()
+                            });
+
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = Constants.Properties.Event_PluginCaptureTime,
+                                Value = startTime.ToString()
+                            });
+
+                            properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = Constants.Properties.Event_AccessControlCaptureTime,
+                                Value = eventTime.ToFileTimeUtc().ToString()  // technically this is in universal time that is offset from UTC time we are using in MIP SDK
+                            });
+
+                            var propPluginProcessedTime = new Calbevia.ACMServer.Plugins.ACMSProperty
+                            {
+                                Key = Constants.Properties.Event_PluginProcessedTime,
+                                Value = null
+                            };
+
+                            properties.Add(propPluginProcessedTime);
+                            performanceProperties.Add(propPluginProcessedTime);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error(ex, $"Failed to add performance metrics.");
+                        }
+                    }
+
+                    //only output journal events - that are set in configuration file
+                    if (_system.CurrentConfiguration?.EventTypes?.Any(et => string.Equals(et.Id, eventTypeAcmsId, StringComparison.OrdinalIgnoreCase)) ?? false)
+                    {
+
+                        lstEvents.Add(new Calbevia.ACMServer.Plugins.ACMSEvent
+                        {
+                            EventTypeId = eventTypeAcmsId,
+                            Message = journalType,
+                            LocalTimeStamp = eventTime.ToLocalTime(),
+                            Id = Guid.NewGuid().ToString(),
+                            Properties = properties,
+                            SourceOperationableInstanceId = sourceOperationableId,
+                            Reason = null,
+                            RelatedCredentialHolderIds = relatedCredentialHolderIds,
+                            RelatedElementIds = null
+                        });
+
+                    }
+
+                    //special cases for CCP
+                    //CCP does not really send any events, just state changes, the events are made up in system.
+                    if (notificationType == "SoftwareHouse.CrossFire.Common.LogMessageFormats.ObjectChangedState")
+                    {
+                        //DoorForced
+                        if (String.Equals(stateCode, "DoorForced", StringComparison.OrdinalIgnoreCase))
+                        {
+                            lstEvents.Add(new Calbevia.ACMServer.Plugins.ACMSEvent
+                            {
+                                EventTypeId = AcSystem.EventTypeDoorForced.Id,
+                                Message = journalType,
+                                LocalTimeStamp = eventTime.ToLocalTime(),
+                                Id = Guid.NewGuid().ToString(),
+                                Properties = properties,
+                                SourceOperationableInstanceId = sourceOperationableId,
+                                Reason = null,
+                                RelatedCredentialHolderIds = relatedCredentialHolderIds,
+                                RelatedElementIds = null
+                            });
+                        }
+
+                        if (String.Equals(stateCode, "DoorHeld", StringComparison.OrdinalIgnoreCase))
+                        {
+                            lstEvents.Add(new Calbevia.ACMServer.Plugins.ACMSEvent
+                            {
+                                EventTypeId = AcSystem.EventTypeDoorHeld.Id,
+                                Message = journalType,
+                                LocalTimeStamp = eventTime.ToLocalTime(),
+                                Id = Guid.NewGuid().ToString(),
+                                Properties = properties,
+                                SourceOperationableInstanceId = sourceOperationableId,
+                                Reason = null,
+                                RelatedCredentialHolderIds = relatedCredentialHolderIds,
+                                RelatedElementIds = null
+                            });
+                        }
+
+                        //CCP events
+                        if (String.Equals(stateCode, "Active", StringComparison.OrdinalIgnoreCase)
+                            || String.Equals(stateCode, "MomentaryActive", StringComparison.OrdinalIgnoreCase)
+                            || String.Equals(stateCode, "SetEvent", StringComparison.OrdinalIgnoreCase))
+                        {
+
+                            //get the XFEvent "ccure event type" and create a custom system event
+                            var ccureEvent = e.Notification?.MessageObjects.Where(mo => String.Equals(mo.ClassType, "SoftwareHouse.CrossFire.Common.Objects.XFEvent")).FirstOrDefault();
+
+                            if (ccureEvent != null)
+                            {
+                                string lenelEventAcmsId = EventTypeIdentifier.ToACMSId(ccureEvent.ObjectID);
+
+                                //add this property, even though theoretically we should not need it
+                                properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
+                                {
+                                    Key = "EventName",
+                                    Value = ccureEvent.Name
+                                });
+
+                                var evt = new Calbevia.ACMServer.Plugins.ACMSEvent
+                                {
+                                    EventTypeId = lenelEventAcmsId,
+                                    Message = $"CCure Event \"{ccureEvent.Name}\" was activated",
+                                    LocalTimeStamp = eventTime.ToLocalTime(),
+                                    Id = lenelEventAcmsId,
+                                    Properties = properties,
+                                    SourceOperationableInstanceId = sourceOperationableId,
+                                    Reason = null,
+                                    RelatedCredentialHolderIds = relatedCredentialHolderIds,
+                                    RelatedElementIds = null
+                                };
+
+                                lstEvents.Add(evt);
+                            }
+                        }
+
+                        if (String.Equals(stateCode, "Acknowledged", StringComparison.OrdinalIgnoreCase))
+                        {
+                            //get the XFEvent "ccure event type" and create a custom system event
+                            var ccureEvent = e.Notification?.MessageObjects.Where(mo => String.Equals(mo.ClassType, "SoftwareHouse.CrossFire.Common.Objects.XFEvent")).FirstOrDefault();
+
+                            if (ccureEvent != null)
+                            {
+                                var eventType = new EventTypeIdentifier(ccureEvent.ObjectID);
+                                string lenelEventAcmsId = eventType.ToACMSId();
+
+                                //journal events are not in scope as alarms since the start/stop will cover them and also use state
+                                if (!eventType.IsJournalEvent && eventType.CCureXFEventObjectID.HasValue)
+                                {
+                                    //send the alarm changes
+                                    //acknowledge
+                                    var alarm = new Calbevia.ACMServer.Plugins.ACMSAlarm
+                                    {
+                                        ExternalEventTypeId = lenelEventAcmsId,
+                                        ExternalEventId = lenelEventAcmsId,
+                                        Id = Guid.NewGuid(),
+                                        StateId = Calbevia.ACMServer.Plugins.ACMSAlarmState.Acknowledged
+                                    };
+
+                                    alarmChangedList = alarmChangedList ?? new List<Calbevia.ACMServer.Plugins.ACMSAlarm>(1);
+                                    alarmChangedList.Add(alarm);
+                                }
+                            }
+                        }
+                    }
+
                 }
 
-                Logger.Debug("Creating event:'{0}'", acmsMsgEvent.ToString());
+                if (lstEvents.Count > 0)
+                {
+                    // Update the event timestamp for the accurate service processing diagnostics metrics.
+                    // Make sure this is the last line of code before firing the events.
+                    if (performanceProperties.Count > 0)
+                    {
+                        SafeNativeMethods.GetSystemTimePreciseAsFileTime(out long endTime);
 
-                ACMSystem.FireAcmsEvent(acmsMsgEvent);                
+                        foreach (var property in performanceProperties)
+                        {
+                            property.Value = endTime.ToString();
+                        }
+                    }
+
+                    Calbevia.ACMServer.Plugins.ACMSSystemEvents.FireEventsOccured(_system, lstEvents);
+                    Logger.Debug(() => $"{lstEvents.ToPrint()}");
+                }
+
+                if (alarmChangedList?.Count > 0)
+                {
+                    //if we also have alarm changes send it as well
+                    foreach (var e2 in alarmChangedList)
+                    {
+                        Calbevia.ACMServer.Plugins.ACMSSystemEvents.FireAlarmChanged(_system, e2);
+                    }
+                    Logger.Debug(() => $"{alarmChangedList.ToPrint()}");
+                }
+
+                (_system.StateManager as StateManager)?.ProcessPartialStateChange(evtSourceId, e, eventTime, notificationType);
             }
-            else
+            catch (Exception ex)
             {
-                Logger.Debug("EventReclassificationMessageToAcs.ToAcsEvent() returned null");
+                Logger.Error(ex, "An error occured while processing CCure Journal Notifications.");
             }
         }
 
-
-
-
-        #region ACMSEventManager implementation
-
-        public override void CreateAcmsServerEvent(VideoOS.ACMServer.ServerEvents.ServerErrorState state)
+        /// <summary>
+        /// Extract the CCure equivalent EventSource from the CCure journal notification
+        /// </summary>
+        /// <param name="e">the CCure9k Api Notification</param>
+        /// <returns>If null the current collection was not found in <see cref="AcConfiguration" /> causing the lookup to fail.</returns>
+        private UnitIdentifier ExtractSourceId(VideoOS.CCure9k.Client.Model.CCureJournalEvent e)
         {
-            Logger.Debug("CreateAcmsServerEvent() - Creating CCure '{0}' event.", state);
-
-            var events = new List<ACMSEvent>();
-
-            switch (state)
+            if (e.Notification != null)
             {
-                case VideoOS.ACMServer.ServerEvents.ServerErrorState.Ok:
-                    events.Add(new ACMSEvent(AcSystem.EventTypeServerConnected, string.Empty,
-                        DateTimeOffset.UtcNow,
-                        null,
-                        null));
-                    break;
-                default:
-                    events.Add(new ACMSEvent(AcSystem.EventTypeServerDisconnected, string.Empty,
-                        DateTimeOffset.UtcNow,
-                        null,
-                        null));
-                    break;
+                var notificationType = CCureJournalTypes.GetJournalTypeFull(e.Notification.MessageType);
+                string eventTypeAcmsId = EventTypeIdentifier.ToACMSId(notificationType);
+
+                var objectSources = e?.Notification?.MessageObjects?.Where(mo => mo != null);
+
+                if (objectSources != null)
+                {
+                    //If null the current collection was not found in AcConfiguration causing the lookup to fail.
+
+                    foreach (var objectSource in objectSources)
+                    {
+                        if (objectSource != null )
+                        {
+                            UnitIdentifier evtSourceId = new UnitIdentifier(objectSource.ObjectID, objectSource.ClassType);
+                            string sourceId = evtSourceId.ToACMSId();
+
+                            //verify the event type against the unit type event types
+                            string unitType = UnitTypeIdentifier.ToACMSId(objectSource.ClassType);
+                            Calbevia.ACMServer.Plugins.ACMSUnitType sourceUnitTypeConf = _system.ConfigurationFastAccess.GetUnitType(unitType);
+                            Calbevia.ACMServer.Plugins.ACMSUnit sourceUnitConf = _system.ConfigurationFastAccess.GetUnit(sourceId);
+
+                            //verify there is a match between source type and the event type, some event libraries can handle multiple objects as sources
+                            if (sourceUnitConf != null)
+                            {
+                                if (sourceUnitTypeConf?.EventTypeIds != null && sourceUnitTypeConf.EventTypeIds.Contains(eventTypeAcmsId))
+                                {
+                                    return evtSourceId;
+                                }
+                            }
+                        }
+                    }
+                }
             }
 
-            ACMSystem.FireAcmsEvents(events);
+            //lookup based on the event cause, not object source set
+            if (e.EventCauseDSO != null)
+            {
+                var eventCauseDSO = e.EventCauseDSO;
+
+                var causeType = eventCauseDSO.CauseType;
+                var causeGUID = eventCauseDSO.CauseGUID;
+
+                //GUID = unique object id
+                UnitIdentifier evtSourceId = null;
+
+                //quite expensive - there is no other way unfortunately
+                var objects = _system.CurrentConfiguration?.Units;
+
+                if (objects != null)
+                {
+                    foreach (var o in objects)
+                    {
+                        var unitId = Identifiers.UnitIdentifier.FromACMSId(o.Id);
+
+                        var p = o.Properties?.FirstOrDefault(p2 => string.Equals(p2.Key, "GUID", StringComparison.OrdinalIgnoreCase));
+
+                        if (unitId != null && p != null && string.Equals(causeGUID, p.Value, StringComparison.OrdinalIgnoreCase))
+                        {
+                            evtSourceId = unitId;
+                            break;
+                        }
+                    }
+                }
+
+                if (evtSourceId != null)
+                {
+                    return evtSourceId;
+                }
+            }
+
+            return null;
         }
 
-        public override ACMSEvent QueryState(ACMSEventClientState stateData)
+        [SuppressUnmanagedCodeSecurity]
+        private static class SafeNativeMethods
         {
-            var evt = stateData.Event;
-            var state = stateData.State;
-            Logger.Debug("QueryState() - Query of state for event '{0}' with state '{1}'", evt.String(), state);
-            return new ACMSEvent(evt, state)
-            {
-                ExtraEventSearchValues = stateData.ExtraEventSearchValues
-            };
+            [DllImport("kernel32.dll", SetLastError = true)]
+            internal static extern void GetSystemTimePreciseAsFileTime(out long value);
         }
-        #endregion ACMSEventManager implementation
     }
 }

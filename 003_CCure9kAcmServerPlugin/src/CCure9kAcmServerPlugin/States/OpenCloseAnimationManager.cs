@@ -176,7 +176,7 @@ namespace CCure9kAcmServerPlugin.States
                         }
                     };
 
-                    (_system.StateManager as StateManager)?.ProcessPartialStateChange(livePartialChanges, DateTime.UtcNow, changeAffectsOriginalStateToo: false);
+                    (_system.StateManager as StateManager)?.ProcessPartialStateChange(livePartialChanges, DateTime.UtcNow, simulateOpenClose: false);
                 }
             });
         }

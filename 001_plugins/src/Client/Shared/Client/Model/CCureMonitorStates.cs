@@ -10,7 +10,9 @@ namespace VideoOS.CCure9k.Client.Model.Enums
         Unknown = 0,
         Active,
         Inactive,
-        UpdateDisabled
+        UpdateDisabled,
+        MomentaryActive,
+        NotDefined
     }
 
     /// <summary>
@@ -28,7 +30,16 @@ namespace VideoOS.CCure9k.Client.Model.Enums
         SlowFlash,
         MomentarySlowFlash,
         FastFlash,
-        MomentaryFastFlash
+        MomentaryFastFlash,
+        CardAccessMomentaryActive,
+        EventMomentaryActive,
+        NotDefined,
+        TimedMomentaryActive,
+        User1MomentaryActive,
+        User2MomentaryActive,
+        User3MomentaryActive,
+        User4MomentaryActive,
+        UserInput1MomentaryActive
     }
 
     /// <summary>
@@ -43,7 +54,10 @@ namespace VideoOS.CCure9k.Client.Model.Enums
         Locked,
         Unlocked,
         NoAccess,
-        MomentaryUnlock
+        MomentaryUnlock,
+        Closed,
+        NotDefined,
+        Held
     }
 
     /// <summary>
@@ -62,7 +76,9 @@ namespace VideoOS.CCure9k.Client.Model.Enums
         PushButton,
         KeyCylinderOverride,
         LockStateLocked,
-        LockStateJammed
+        LockStateJammed,
+        Online,
+        Offline
     }
 
     /// <summary>

@@ -1,9 +1,7 @@
 using Calbevia.ACMServer.Plugins;
 using Calbevia.DotNet.Extensions;
-using Calbevia.DotNet.Helpers;
 using Calbevia.DotNet.Logging;
 using System;
-using VideoOS.ACMServer.InversMessaging;
 using DNLogging = Calbevia.DotNet.Logging;
 using VideoOS.CCure9k.Client;
 using CCure9kAcmServerPlugin.Configuration;

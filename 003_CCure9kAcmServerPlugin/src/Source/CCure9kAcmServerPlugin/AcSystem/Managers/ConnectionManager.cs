@@ -1,6 +1,5 @@
 using Calbevia.ACMServer.Plugins;
 using Calbevia.DotNet.Extensions;
-using Calbevia.DotNet.Helpers;
 using Calbevia.DotNet.Logging;
 using DNLogging = Calbevia.DotNet.Logging;
 
