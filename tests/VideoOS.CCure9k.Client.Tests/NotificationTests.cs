@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using VideoOS.CCure9k.Client.Model;
 using Xunit;
@@ -58,7 +56,7 @@ namespace VideoOS.CCure9k.Client.Tests
             await client.LoginAsync();
             await client.StartListeningForEventsAsync();
 
-            await PostJournalAsync(host.Port, "{\"MessageType\":\"CardAdmitted\",\"XmlMessage\":\"<LogMessage><Card>123456</Card><AdmitCode>Admitted</AdmitCode>"
+            await host.HandJournalAsync("{\"MessageType\":\"CardAdmitted\",\"XmlMessage\":\"<LogMessage><Card>123456</Card><AdmitCode>Admitted</AdmitCode>"
                                               + "<Direction>In</Direction><DoorUnused /></LogMessage>\",\"MessageObjects\":[{\"ClassType\":\"" + CCureObjectTypes.Door + "\",\"ObjectID\":20}]}");
 
             var notification = (await journal).Notification;
@@ -67,13 +65,6 @@ namespace VideoOS.CCure9k.Client.Tests
             Assert.True(notification.IsDoorUnused());
             Assert.Equal("Front Door", Assert.Single(notification.MessageObjects).Name);
             Assert.NotNull(notification.TimeStamp);
-        }
-
-        internal static async Task PostJournalAsync(int port, string notification)
-        {
-            using var http = new HttpClient();
-            var response = await http.PostAsync($"http://127.0.0.1:{port}/stand-in/journal", new StringContent(notification, Encoding.UTF8, "application/json"));
-            response.EnsureSuccessStatusCode();
         }
 
         internal static async Task<T> Next<T>(Action<EventHandler<T>> subscribe)

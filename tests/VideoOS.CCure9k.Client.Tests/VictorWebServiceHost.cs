@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using VideoOS.CCure9k.Client;
@@ -53,6 +55,16 @@ namespace VideoOS.CCure9k.Client.Tests
         public CCureWebClient CreateClient(string password = Password, params string[] objectTypes)
         {
             return new CCureWebClient("127.0.0.1", UserName, password, Port, false, "unregistered-client-id", objectTypes);
+        }
+
+        /// <summary>
+        /// Hands the stand-in a journal notification (JSON), as a door controller or reader would report it.
+        /// </summary>
+        public async Task HandJournalAsync(string notification)
+        {
+            using var http = new HttpClient();
+            var response = await http.PostAsync($"http://127.0.0.1:{Port}/stand-in/journal", new StringContent(notification, Encoding.UTF8, "application/json"));
+            response.EnsureSuccessStatusCode();
         }
 
         public async ValueTask DisposeAsync()
