@@ -13,6 +13,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -27,7 +29,12 @@ namespace SignalR2Server
         internal CancellationTokenSource Stream;
         internal long MessageId;
 
-        public string ConnectionId { get; } = Guid.NewGuid().ToString();
+        public HubConnectionContext(string connectionId)
+        {
+            ConnectionId = connectionId;
+        }
+
+        public string ConnectionId { get; }
         public HttpRequest Request { get; internal set; }
         public ConcurrentDictionary<string, object> Items { get; } = new ConcurrentDictionary<string, object>();
     }
@@ -75,6 +82,14 @@ namespace SignalR2Server
 
         public void Map(IEndpointRouteBuilder routes, string path)
         {
+            // A server that stops ends its streams, so that it stops at once and its clients start reconnecting.
+            routes.ServiceProvider.GetService<IHostApplicationLifetime>()?.ApplicationStopping.Register(() =>
+            {
+                foreach (var connection in _connections.Values)
+                {
+                    connection.Stream?.Cancel();
+                }
+            });
             var group = routes.MapGroup(path);
             group.MapMethods("/negotiate", new[] { "GET", "POST" }, (HttpContext context) => Negotiate(context, path));
             group.MapMethods("/connect", new[] { "GET", "POST" }, (HttpContext context) => StreamAsync(context, true));
@@ -94,7 +109,7 @@ namespace SignalR2Server
 
         private IResult Negotiate(HttpContext context, string path)
         {
-            var connection = new HubConnectionContext { Request = context.Request };
+            var connection = new HubConnectionContext(Guid.NewGuid().ToString()) { Request = context.Request };
             _connections[connection.ConnectionId] = connection;
             _ = ForgetUnlessStreamedAsync(connection);
             return Json(new {
@@ -178,10 +193,14 @@ namespace SignalR2Server
             }
         }
 
+        /// <summary>
+        /// The connection of the request's token. As with SignalR's own tokens, which a server that restarts still accepts,
+        /// a token that this server did not issue starts a connection of that id.
+        /// </summary>
         private HubConnectionContext Known(HttpContext context)
         {
             string token = context.Request.Query["connectionToken"].FirstOrDefault();
-            return token != null && _connections.TryGetValue(token, out var connection) ? connection : null;
+            return string.IsNullOrEmpty(token) ? null : _connections.GetOrAdd(token, id => new HubConnectionContext(id) { Request = context.Request });
         }
 
         private async Task ForgetUnlessStreamedAsync(HubConnectionContext connection)

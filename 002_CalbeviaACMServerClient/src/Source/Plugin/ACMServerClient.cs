@@ -278,6 +278,10 @@ namespace Calbevia.ACMServer.Client
               }
             }
           }
+          catch (OperationCanceledException)
+          {
+            // StopPolling cancelled the delay: the task ends normally, so that StopPolling's Wait doesn't throw
+          }
           finally
           {
             Logger.Info("Connection state Polling task stopped!");
