@@ -35,15 +35,14 @@ namespace SignalR2Server
         }
 
         public string ConnectionId { get; }
-        public HttpRequest Request { get; internal set; }
         public ConcurrentDictionary<string, object> Items { get; } = new ConcurrentDictionary<string, object>();
     }
 
     public class HubEndpoint
     {
         private readonly ConcurrentDictionary<string, HubConnectionContext> _connections = new ConcurrentDictionary<string, HubConnectionContext>();
-        private readonly Dictionary<string, Func<HubConnectionContext, JArray, Task<object>>> _methods =
-            new Dictionary<string, Func<HubConnectionContext, JArray, Task<object>>>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Func<HubConnectionContext, JArray, object>> _methods =
+            new Dictionary<string, Func<HubConnectionContext, JArray, object>>(StringComparer.OrdinalIgnoreCase);
 
         public HubEndpoint(string hubName)
         {
@@ -51,8 +50,8 @@ namespace SignalR2Server
         }
 
         public string HubName { get; }
-        public TimeSpan KeepAlive { get; set; } = TimeSpan.FromSeconds(10);
-        public TimeSpan DisconnectTimeout { get; set; } = TimeSpan.FromSeconds(30);
+        public TimeSpan KeepAlive { get; } = TimeSpan.FromSeconds(10);
+        public TimeSpan DisconnectTimeout { get; } = TimeSpan.FromSeconds(30);
 
         public IReadOnlyCollection<HubConnectionContext> Connections => _connections.Values.ToList();
 
@@ -60,11 +59,6 @@ namespace SignalR2Server
         /// A hub method that clients invoke; what it returns is their result, and what it throws their error.
         /// </summary>
         public void On(string method, Func<HubConnectionContext, JArray, object> handler)
-        {
-            _methods[method] = (connection, args) => Task.FromResult(handler(connection, args));
-        }
-
-        public void OnAsync(string method, Func<HubConnectionContext, JArray, Task<object>> handler)
         {
             _methods[method] = handler;
         }
@@ -109,7 +103,7 @@ namespace SignalR2Server
 
         private IResult Negotiate(HttpContext context, string path)
         {
-            var connection = new HubConnectionContext(Guid.NewGuid().ToString()) { Request = context.Request };
+            var connection = new HubConnectionContext(Guid.NewGuid().ToString());
             _connections[connection.ConnectionId] = connection;
             _ = ForgetUnlessStreamedAsync(connection);
             return Json(new {
@@ -136,7 +130,6 @@ namespace SignalR2Server
 
             var stream = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted);
             Interlocked.Exchange(ref connection.Stream, stream)?.Cancel(); // one stream a connection: a reconnect ends the old one
-            connection.Request = context.Request;
 
             var response = context.Response;
             response.ContentType = "text/event-stream";
@@ -186,7 +179,7 @@ namespace SignalR2Server
                     throw new InvalidOperationException($"'{invocation["H"]}.{invocation["M"]}' method could not be resolved.");
                 }
 
-                object result = await method(connection, invocation["A"] as JArray ?? new JArray());
+                object result = method(connection, invocation["A"] as JArray ?? new JArray());
                 return Json(result == null ? (object) new { I = id } : new { I = id, R = result });
             } catch (Exception ex) {
                 return Json(new { I = id, E = ex.Message });
@@ -200,7 +193,7 @@ namespace SignalR2Server
         private HubConnectionContext Known(HttpContext context)
         {
             string token = context.Request.Query["connectionToken"].FirstOrDefault();
-            return string.IsNullOrEmpty(token) ? null : _connections.GetOrAdd(token, id => new HubConnectionContext(id) { Request = context.Request });
+            return string.IsNullOrEmpty(token) ? null : _connections.GetOrAdd(token, id => new HubConnectionContext(id));
         }
 
         private async Task ForgetUnlessStreamedAsync(HubConnectionContext connection)
