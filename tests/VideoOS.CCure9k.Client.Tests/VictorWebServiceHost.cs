@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using VideoOS.CCure9k.Client;
@@ -19,18 +20,26 @@ namespace VideoOS.CCure9k.Client.Tests
         public const string Password = "ccure-pass";
 
         private WebApplication _app;
+        private int _keepAlives;
 
         public int Port { get; private set; }
         public string Version { get; }
+        public string DataFile { get; }
 
-        private VictorWebServiceHost(string version)
+        /// <summary>
+        /// How many keep-alive requests the stand-in was sent.
+        /// </summary>
+        public int KeepAlives => _keepAlives;
+
+        private VictorWebServiceHost(string version, string dataFile)
         {
             Version = version;
+            DataFile = dataFile;
         }
 
-        public static async Task<VictorWebServiceHost> StartAsync(string version = V2, int port = 0)
+        public static async Task<VictorWebServiceHost> StartAsync(string version = V2, int port = 0, string dataFile = null)
         {
-            var host = new VictorWebServiceHost(version);
+            var host = new VictorWebServiceHost(version, dataFile);
             await host.StartAppAsync(port);
             return host;
         }
@@ -47,7 +56,14 @@ namespace VideoOS.CCure9k.Client.Tests
 
         private async Task StartAppAsync(int port)
         {
-            _app = VictorWebService.Program.Build(new[] { "--urls", $"http://127.0.0.1:{port}", "--WebServiceVersion", Version });
+            var args = new[] { "--urls", $"http://127.0.0.1:{port}", "--WebServiceVersion", Version };
+            _app = VictorWebService.Program.Build(DataFile == null ? args : args.Concat(new[] { "--DataFile", DataFile }).ToArray());
+            _app.Use(async (context, next) => {
+                         if (context.Request.Path.Value.EndsWith("/session/keepalive")) {
+                             Interlocked.Increment(ref _keepAlives);
+                         }
+                         await next();
+                     });
             await _app.StartAsync();
             Port = new Uri(_app.Urls.First()).Port;
         }

@@ -193,11 +193,11 @@ namespace VideoOS.CCure9k.Client
                                                                                                      await this.StartSignalR();
                                                                                                  }
 
+                                                                                                 await LogoutAsync(oldLoginData).ConfigureAwait(false);
                                                                                                  _keepAliveTimer.Change(KeepAliveTimerPeriod, KeepAliveTimerPeriod);
                                                                                                  Logger.Info("CCureWebClient: Login succeeded for '" + username + "'.");
 
 
-                                                                                                 await LogoutAsync(oldLoginData).ConfigureAwait(false);
                                                                                              }
                                                                                          } else {
                                                                                              string content = await resp.Content.ReadAsStringAsync();
