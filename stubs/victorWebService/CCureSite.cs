@@ -19,8 +19,8 @@ namespace VictorWebService
         private static readonly Dictionary<string, (string Property, JToken Value, string StateCode)> s_actionEffects =
             new Dictionary<string, (string, JToken, string)>(StringComparer.OrdinalIgnoreCase) {
                 [NextGen + "Actions.LockDoor"] = ("MonitorState", "Locked", "Locked"),
-                [NextGen + "Actions.UnLockDoor"] = ("MonitorState", "Unlocked", "Unlocked"),
-                [NextGen + "Actions.MomentaryUnLockDoor"] = ("MonitorState", "MomentaryUnlock", "MomentaryUnlock"),
+                [NextGen + "Actions.UnLockDoor"] = ("MonitorState", "Closed", "Unlocked"),
+                [NextGen + "Actions.MomentaryUnLockDoor"] = ("MonitorState", "Closed", "MomentaryUnlock"),
                 [NextGen + "Actions.ArmInput"] = ("ActiveStatus", "Active", "Active"),
                 [NextGen + "Actions.DisarmInput"] = ("ActiveStatus", "Inactive", "Inactive"),
                 [NextGen + "Actions.ActivateOutput"] = ("ActiveStatus", "Active", "Active"),

@@ -92,7 +92,7 @@ namespace CCure9kAcmServerPlugin.Tests
             using (var ccure = host.CCure.CreateClient())
             {
                 await ccure.LoginAsync();
-                Assert.Equal(CCureMonitorStateDoor.Unlocked, (await ccure.QueryObjectByID<CCureDoor>(20)).MonitorState);
+                Assert.Equal(CCureMonitorStateDoor.Closed, (await ccure.QueryObjectByID<CCureDoor>(20)).MonitorState);
             }
 
             Assert.False(host.System.CommandManager.ExecuteCommand(UnitIdentifier.ToACMSId(CCureObjectTypes.Door, 99), Unlock).Executed);

@@ -20,9 +20,9 @@ namespace CCure9kAcmServerPlugin.Tests
         public ACMSPlugin Plugin { get; private set; }
         public ACMSSystem System { get; private set; }
 
-        public static async Task<PluginHost> StartAsync(string password = VictorWebServiceHost.Password)
+        public static async Task<PluginHost> StartAsync(string password = VictorWebServiceHost.Password, string dataFile = null)
         {
-            var host = new PluginHost { CCure = await VictorWebServiceHost.StartAsync() };
+            var host = new PluginHost { CCure = await VictorWebServiceHost.StartAsync(dataFile: dataFile) };
             host.Plugin = new PluginContainer().PluginsById.Values.Single();
             var id = host.Plugin.CreateSystem(Guid.NewGuid());
             host.System = host.Plugin.SystemsById[id];

@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Calbevia.ACMServer.Plugins;
 using CCure9kAcmServerPlugin.Identifiers;
+using Newtonsoft.Json.Linq;
 using VideoOS.CCure9k.Client;
 using VideoOS.CCure9k.Client.Tests;
 using Xunit;
@@ -70,13 +72,23 @@ namespace CCure9kAcmServerPlugin.Tests
         [Fact]
         public async Task ThePollingTaskReadsTheStatesFromCCure()
         {
-            await using var host = await PluginHost.StartAsync();
+            // Controller 1 is offline in CCure: the poll passes that on to its doors and their readers.
+            var data = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "victorWebService.json")));
+            data["Objects"].First(o => (int) o["ObjectID"] == 2)["OnlineStatus"] = "Offline";
+            string dataFile = Path.GetTempFileName();
+            File.WriteAllText(dataFile, data.ToString());
+            await using var host = await PluginHost.StartAsync(dataFile: dataFile);
+            host.System.SetProperties(new[] { new ACMSProperty("StatePollingIntervalSeconds", "10") });
             await host.ConfigureAndConnectAsync();
+            host.System.CommandManager.ExecuteCommand(FrontDoor, Unlock);
+            await host.Next<ACMSState>(s => s.OperationableInstanceId == FrontDoor);
 
-            var reader = await host.Next<ACMSState>(s => s.OperationableInstanceId == FrontDoorInReader, 90);
-            Assert.Contains(StateTypeIdentifier.StateTypeReaderOnlineId, reader.StateTypeIds);
+            var reader = await host.Next<ACMSState>(s => s.OperationableInstanceId == FrontDoorInReader && s.StateTypeIds.Contains(StateTypeIdentifier.StateTypeReaderOnlineId), 90);
+            Assert.Single(reader.StateTypeIds, StateTypeIdentifier.StateTypeControllerOfflineId);
             Assert.Equal("Reader_Online.png", reader.IconKey);
-            Assert.Contains(StateTypeIdentifier.StateTypeDoorLockedId, (await StateAsync(host, FrontDoor)).StateTypeIds);
+            var door = await StateAsync(host, FrontDoor); // unlocked before the poll, and still after it
+            Assert.Contains(StateTypeIdentifier.StateTypeControllerOfflineId, door.StateTypeIds);
+            Assert.Equal(ACMSBuiltInIconKeys.DoorClosedUnlocked, door.IconKey);
         }
 
         [Fact]

@@ -81,7 +81,7 @@ namespace VideoOS.CCure9k.Client.Tests
             await client.LoginAsync();
 
             await client.ExecuteActionAsync(CCureActionTypes.DoorUnlock, TargetBody(CCureObjectTypes.Door, 20));
-            Assert.Equal(CCureMonitorStateDoor.Unlocked, (await client.QueryObjectByID<CCureDoor>(20)).MonitorState);
+            Assert.Equal(CCureMonitorStateDoor.Closed, (await client.QueryObjectByID<CCureDoor>(20)).MonitorState);
 
             await Assert.ThrowsAsync<HttpResponseException>(() => client.ExecuteActionAsync(CCureActionTypes.DoorUnlock, TargetBody(CCureObjectTypes.Input, 30)));
 

@@ -119,15 +119,16 @@ namespace CCure9kAcmServerPlugin.Managers
             await Task.Delay(TimeSpan.FromSeconds(45)); // give some time for the system to startup and not throttle the State Poller
 
             Logger.Info($"Device State Polling: Task is now running!");
+            uint pollingFrequency = 10;
 
             do
             {
                 try
                 {
-                    Logger.Trace("PollStatesAsync - Waiting for 10 seconds...");
+                    Logger.Trace($"PollStatesAsync - Waiting for {pollingFrequency} seconds...");
 
                     // Allow server to fully initialize before starting polling loop
-                    await Task.Delay(10000, ct);
+                    await Task.Delay(TimeSpan.FromSeconds(pollingFrequency), ct);
                     Logger.Trace("PollStatesAsync - Begin of polling loop.");
                     ct.ThrowIfCancellationRequested();
 
@@ -142,7 +143,7 @@ namespace CCure9kAcmServerPlugin.Managers
 
                             // Step #1: Retreive the latest configured frequency for state polling
                             Logger.Trace("PollStatesAsync - Step #1: Retreive the latest configured frequency for state polling");
-                            var pollingFrequency = _system.Properties?.StatePollingIntervalSeconds;
+                            pollingFrequency = _system.Properties?.StatePollingIntervalSeconds ?? pollingFrequency;
 
                             // Step #2: Poll states from CCure
                             Logger.Trace("PollStatesAsync - Step #2: Poll states from CCure");
@@ -203,7 +204,7 @@ namespace CCure9kAcmServerPlugin.Managers
             // but the list might also be imrpoperly null (i.e. should not happen)
             if (unitState?.StateTypeIds != null)
             {
-                inheritedStateIds = inheritedStateIds.Concat(unitState.StateTypeIds);
+                inheritedStateIds = inheritedStateIds.Concat(unitState.StateTypeIds).Distinct();
             }
             var childrenAcmsIds = _system.ConfigurationFastAccess?.GetChildren(acmsId)?.ToArray();
             if (childrenAcmsIds != null)
