@@ -102,7 +102,17 @@ namespace Calbevia.DotNet.Logging
 
         private void Write(LogLevel level, Exception exception, string format, object[] args)
         {
-            Write(level, exception, () => args == null || args.Length == 0 ? format : string.Format(format, args));
+            Write(level, exception, () => args == null || args.Length == 0 ? format : Format(format, args));
+        }
+
+        // A log call never throws: text that doesn't format (an exception's text with braces) is written as it is.
+        private static string Format(string format, object[] args)
+        {
+            try {
+                return string.Format(format, args);
+            } catch (FormatException) {
+                return format;
+            }
         }
 
         private void Write(LogLevel level, Exception exception, Func<string> message)

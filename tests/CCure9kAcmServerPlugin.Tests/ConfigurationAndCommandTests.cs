@@ -45,6 +45,7 @@ namespace CCure9kAcmServerPlugin.Tests
         public async Task AFetchReportsAWrongPasswordAndACancel()
         {
             await using var host = await PluginHost.StartAsync("wrong");
+            host.System.SetProperties(new[] { new ACMSProperty("Username", "{ccureadmin}") }); // braces in the error's text, which is logged as it is
             host.System.ConfigurationManager.StartFetchConfiguration(DateTime.UtcNow);
             var failed = await host.Next<ACMSFetchConfigurationStatusChangedEventArgs>(s => !string.IsNullOrEmpty(s.ErrorMessage));
             Assert.StartsWith("Login Failed!", failed.ErrorMessage);
