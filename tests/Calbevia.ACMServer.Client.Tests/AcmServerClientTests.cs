@@ -125,6 +125,7 @@ namespace Calbevia.ACMServer.Client.Tests
             Assert.Equal(ACMSBuiltInIconKeys.DoorClosedUnlocked, state.IconKey);
             Assert.False((await client.SystemPostExecutePersonalizedCommand(systemId, FrontDoor, Unlock, "operator", "wrong")).Executed);
 
+            await client.SystemClose(await host.CreateConnectedSystemAsync(client)); // closing another system keeps this one's events coming
             var admitted = Next<ACMSEventsOccurredEventArgs>(h => client.OnEventsOccured += h, e => e.ACEvents.Any(ev => ev.SourceOperationableInstanceId == FrontDoor));
             await host.CCure.HandJournalAsync("{\"MessageType\":\"CardAdmitted\",\"XmlMessage\":\"<LogMessage><Card>123456</Card></LogMessage>\","
                                               + "\"MessageObjects\":[{\"ClassType\":\"SoftwareHouse.NextGen.Common.SecurityObjects.Door\",\"ObjectID\":20}]}");

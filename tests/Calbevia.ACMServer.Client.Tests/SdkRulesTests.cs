@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using Calbevia.ACMServer.Client;
 using Calbevia.ACMServer.Plugins;
 using Xunit;
@@ -28,6 +31,36 @@ namespace Calbevia.ACMServer.Client.Tests
             var withoutProperties = new ACMSState("Door.1", new[] { "Locked" }, "Door_Locked.png", null);
             Assert.Equal(withoutProperties, new ACMSState("Door.1", new[] { "Locked" }, "Door_Locked.png", null));
             Assert.NotEqual(withoutProperties, State("Door.1", "Door_Locked.png", new[] { "Locked" }));
+        }
+
+        [Fact]
+        public void PropertiesEqualWithoutCaseHashAlike()
+        {
+            var properties = new HashSet<ACMSProperty> { new ACMSProperty("Port", "5080") };
+
+            Assert.False(properties.Add(new ACMSProperty("PORT", "5080")));
+            Assert.True(properties.Add(new ACMSProperty("Port", "5081")));
+        }
+
+        [Fact]
+        public void DataContractsKeepTheirMembers()
+        {
+            T RoundTrip<T>(T value)
+            {
+                var serializer = new DataContractSerializer(typeof(T));
+                using (var stream = new MemoryStream())
+                {
+                    serializer.WriteObject(stream, value);
+                    stream.Position = 0;
+                    return (T) serializer.ReadObject(stream);
+                }
+            }
+
+            var command = RoundTrip(new ACMSExternalCommand("Open map", "map.exe", "Process", 2));
+            Assert.Equal(("Open map", "map.exe", "Process", 2), (command.Label, command.Command, command.Type, command.Order));
+
+            var fetch = RoundTrip(new ACMSFetchRequest("operator", "operator-pass", new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc)));
+            Assert.Equal(("operator", "operator-pass"), (fetch.Credentials.Username, fetch.Credentials.Password));
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace Calbevia.ACMServer.Plugins
 		/// <summary>
 		/// The command that is to be excecuted with the details the hosting external program provided
 		/// </summary>
+		[DataMember]
 		public string Command
 		{
 			get;
@@ -39,6 +40,7 @@ namespace Calbevia.ACMServer.Plugins
 		/// <summary>
 		/// The label to show to the user in the context menu
 		/// </summary>
+		[DataMember]
 		public string Label
 		{
 			get;
@@ -48,6 +50,7 @@ namespace Calbevia.ACMServer.Plugins
 		/// <summary>
 		/// The order in which to sort the options
 		/// </summary>
+		[DataMember]
 		public int Order
 		{
 			get;
@@ -61,6 +64,7 @@ namespace Calbevia.ACMServer.Plugins
 		/// <remarks>
 		/// Recommendation: Set <see cref="Type"/> to how the command will be invoked.
 		/// </remarks>
+		[DataMember]
 		public string Type
 		{
 			get;

@@ -6,6 +6,7 @@ namespace Calbevia.ACMServer.Plugins
     /// <summary>
     /// Specifies that an element requires a login mechanism based on information from the access control system.
     /// </summary>
+    [DataContract]
     public class ACMSLoginCredentials
     {
         /// <summary>

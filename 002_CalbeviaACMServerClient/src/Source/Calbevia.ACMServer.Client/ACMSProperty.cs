@@ -26,7 +26,7 @@ namespace Calbevia.ACMServer.Plugins {
         }
 
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return (Key == null ? 0 : System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(Key)) ^ (Value == null ? 0 : System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(Value));
         }
 
         public override bool Equals(object obj) {

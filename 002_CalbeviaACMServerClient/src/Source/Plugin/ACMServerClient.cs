@@ -134,11 +134,10 @@ namespace Calbevia.ACMServer.Client
     {
       Logger = LogManager.GetLogger(typeof(ACMServerClient));
 
-      // Accept the certificates of the ACM Servers
+      // Accept the valid certificates of the ACM Servers
       ServicePointManager.ServerCertificateValidationCallback = (o, cert, chain, sslPolicyErrors) =>
       {
-        var request = o as HttpWebRequest;
-        if (sslPolicyErrors != SslPolicyErrors.None && request != null && !s_dictTrustedHosts.ContainsKey(request.RequestUri.Host))
+        if (sslPolicyErrors != SslPolicyErrors.None)
           return false;
 
         if (ServerSideCertificateHash == null ||
@@ -911,7 +910,8 @@ namespace Calbevia.ACMServer.Client
       {
         // Stop polling - remove reconnect from DB
         this.DeleteFromPollList(key);
-        this.StopSignalR();
+        if (this.m_dictServerPropertiesBySystemId.IsEmpty)
+          this.StopSignalR();
 
         await this.CallWebAPI(RestVerb.GET, $"{SYSTEMS_RESOURCE}/{key}/Close", strMethodName: nameof(SystemClose))
                   .ConfigureAwait(false);
