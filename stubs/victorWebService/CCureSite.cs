@@ -67,12 +67,13 @@ namespace VictorWebService
         }
 
         /// <summary>
-        /// A call is signed in by a live token, or by the session-id header of a live session.
+        /// A call is signed in by the token it carries while that is live, or, carrying none, by the session-id header of a live session.
         /// </summary>
         public bool IsSignedIn(string token, string sessionId)
         {
-            return (token != null && _sessionsByToken.ContainsKey(token))
-                   || (!string.IsNullOrEmpty(sessionId) && _sessionsByToken.Values.Contains(sessionId));
+            return token != null
+                       ? _sessionsByToken.ContainsKey(token)
+                       : !string.IsNullOrEmpty(sessionId) && _sessionsByToken.Values.Contains(sessionId);
         }
 
         public List<JObject> GetAll(string classType)

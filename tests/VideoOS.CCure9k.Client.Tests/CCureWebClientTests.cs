@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using VideoOS.CCure9k.Client.Exceptions;
 using VideoOS.CCure9k.Client.Model;
@@ -18,7 +19,15 @@ namespace VideoOS.CCure9k.Client.Tests
                 Assert.NotEmpty(await client.GetReportsAsync());
 
                 await host.RestartAsync(); // the session is gone: the next call is refused with 401 and the client signs in again
-                Assert.NotEmpty(await client.GetReportsAsync());
+                Assert.NotEmpty(await client.GetReportsAsync()); // sent again with the new token
+
+                int refusals = 2;
+                host.Refuse = request => request.Path.Value.EndsWith("/GetReports") && Interlocked.Decrement(ref refusals) >= 0 ? 401 : null;
+                Assert.NotEmpty(await client.GetReportsAsync()); // refused twice: signed in twice, and sent after each
+                refusals = 3;
+                var stillRefused = await Assert.ThrowsAsync<HttpResponseException>(() => client.GetReportsAsync());
+                Assert.Equal(401, (int) stillRefused.HttpResponseMessage.StatusCode);
+                host.Refuse = null;
                 await client.LogoutAsync();
             }
 

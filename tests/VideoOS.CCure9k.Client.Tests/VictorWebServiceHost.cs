@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using VideoOS.CCure9k.Client;
 
 namespace VideoOS.CCure9k.Client.Tests
@@ -30,6 +31,11 @@ namespace VideoOS.CCure9k.Client.Tests
         /// How many keep-alive requests the stand-in was sent.
         /// </summary>
         public int KeepAlives => _keepAlives;
+
+        /// <summary>
+        /// When set, the status code that a request is refused with instead of the stand-in's answer; null lets the stand-in answer.
+        /// </summary>
+        public Func<HttpRequest, int?> Refuse { get; set; }
 
         private VictorWebServiceHost(string version, string dataFile)
         {
@@ -62,6 +68,13 @@ namespace VideoOS.CCure9k.Client.Tests
                          if (context.Request.Path.Value.EndsWith("/session/keepalive")) {
                              Interlocked.Increment(ref _keepAlives);
                          }
+
+                         int? refusal = Refuse?.Invoke(context.Request);
+                         if (refusal != null) {
+                             context.Response.StatusCode = refusal.Value;
+                             return;
+                         }
+
                          await next();
                      });
             await _app.StartAsync();

@@ -491,9 +491,15 @@ namespace VideoOS.CCure9k.Client
         {
             int nRetryAuthentication = 2; // once for re-authentication after the token is stale, then one more after a login.
             HttpResponseMessage oRet = null;
+            string strToken = this._loginData?.Token; // the token that the request URI carries
 
             try {
-                while (nRetryAuthentication > 0) {
+                while (nRetryAuthentication >= 0) {
+                    if (strToken != null && this._loginData?.Token is string strNewToken && strNewToken != strToken) {
+                        // Signed in again: the request carries the new token in place of the stale one
+                        requestUri = requestUri.Replace(HttpUtility.UrlEncode(strToken), HttpUtility.UrlEncode(strToken = strNewToken));
+                    }
+
                     using (HttpWebApiClient client = new HttpWebApiClient(_baseUri, this._loginData?.SessionID)) {
                         this.LogRequest(client, verb, requestUri, body);
 
@@ -562,6 +568,11 @@ namespace VideoOS.CCure9k.Client
                         }
                     }
                 } // while( retry )
+
+                if (!oRet.IsSuccessStatusCode) {
+                    // Still refused after the last login
+                    throw new HttpResponseException(oRet, await oRet.Content.ReadAsStringAsync());
+                }
             } catch (HttpResponseException ex) when (ex?.HttpResponseMessage?.StatusCode != HttpStatusCode.NotFound) {
                 Logger.WarnException($"Victor WebService call failure [{ex?.HttpResponseMessage?.StatusCode}] - {verb}:{requestUri}", ex);
                 throw;
