@@ -34,6 +34,9 @@ namespace CCure9kAcmServerPlugin.Tests
             Assert.Contains(configuration.CommandTypes, c => c.Id == Unlock);
             Assert.Contains(configuration.EventTypes, e => e.Id == EventTypeIdentifier.ToACMSId(CCureJournalTypes.CardAdmitted));
             Assert.Contains(configuration.EventTypes, e => e.Id == EventTypeIdentifier.ToACMSId(300) && e.Name == "Fire Alarm");
+            Assert.Equal(ACMSBuiltInIconKeys.ControllerDisconnected, configuration.StateTypes.Single(t => t.Id == StateTypeIdentifier.StateTypeControllerOfflineId).IconKey);
+            Assert.Equal(new[] { StateTypeIdentifier.StateTypeServerDisconnectedId },
+                         configuration.StateTypes.Where(t => t.Categories.Contains(ACMSBuiltInStateTypeCategories.ServerStatusConnectionNotConnected)).Select(t => t.Id));
 
             host.System.ConfigurationManager.ApplyConfiguration(configuration);
             Assert.Same(configuration, host.System.CurrentConfiguration);

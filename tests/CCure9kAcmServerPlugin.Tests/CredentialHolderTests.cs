@@ -33,6 +33,9 @@ namespace CCure9kAcmServerPlugin.Tests
             Assert.Equal(2, Search(host, "", 2).Length);
             Assert.True(host.System.CredentialHolderManager.SearchCredentialHolders(new ACMSSearchCredentialHoldersFilter { SearchString = "", SearchLimit = 2 }).PartialResult);
             Assert.Empty(Search(host, "nobody"));
+
+            host.CCure.Refuse = request => request.Query["type"] == CCureObjectTypes.PersonnelType ? 500 : null;
+            Assert.Equal(new[] { "Doe, John" }, Search(host, "doe")); // the roles can't be read: the search goes on without them
         }
 
         [Fact]

@@ -151,10 +151,15 @@ namespace CCure9kAcmServerPlugin.States
 
                     lock (_animationDict)
                     {
-                        if (_animationDict.ContainsKey(unitId))
+                        if (_animationDict.TryGetValue(unitId, out var current) && current == anim)
                         {
                             unit = _animationDict[unitId].Unit;
                             _animationDict.Remove(unitId);
+                        }
+                        else
+                        {
+                            // Removed (held, forced) or started anew since: a newer state stands
+                            return;
                         }
                     }
 

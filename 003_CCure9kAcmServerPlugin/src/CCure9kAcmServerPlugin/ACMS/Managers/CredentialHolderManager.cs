@@ -194,7 +194,7 @@ namespace CCure9kAcmServerPlugin.Managers
                 }
             }
 
-            List<CCurePersonnelType> matchPersonnelTypes = null;
+            List<CCurePersonnelType> matchPersonnelTypes = new List<CCurePersonnelType>();
             try
             {
                 matchPersonnelTypes = _system.CCureWebClient?.QueryObjectsByTypeAsync<CCurePersonnelType>("SoftwareHouse.NextGen.Common.SecurityObjects.PersonnelType").GetAwaiter().GetResult() ?? new List<CCurePersonnelType>();
