@@ -53,9 +53,6 @@ namespace Calbevia.ACMServer.Client
     private CancellationTokenSource m_tokenPollingTaskCancel = new CancellationTokenSource();
     private ConcurrentDictionary<Guid, ACMServerClientSystemProperties> m_dictServerPropertiesBySystemId = new ConcurrentDictionary<Guid, ACMServerClientSystemProperties>();
 
-    // Hosts of the ACM Servers whose certificates are accepted
-    private static readonly ConcurrentDictionary<string, bool> s_dictTrustedHosts = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-
     // Log
     private static ILog Logger;
 
@@ -158,7 +155,6 @@ namespace Calbevia.ACMServer.Client
       this.StartEventing = fStartEventing;
       this.m_strUsername = strUsername;
       this.m_strPassword = strPassword;
-      s_dictTrustedHosts[this.BaseUri.Host] = true;
     }
 
     private string AppendSignalRSuffix(string baseUri)
