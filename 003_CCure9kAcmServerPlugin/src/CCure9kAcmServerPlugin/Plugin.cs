@@ -269,9 +269,9 @@ namespace CCure9kAcmServerPlugin
         {
             Logger.Trace("Plugin.Close()");
 
-            foreach (KeyValuePair<Guid, ACMSSystem> m_system in m_systemsById)
+            foreach (KeyValuePair<Guid, ACMSSystem> entry in m_systemsById)
             {
-                m_system.Value.Close(false);
+                entry.Value.Close(false);
             }
             m_systemsById.Clear();
         }

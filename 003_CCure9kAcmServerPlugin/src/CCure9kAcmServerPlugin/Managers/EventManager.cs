@@ -361,7 +361,7 @@ namespace CCure9kAcmServerPlugin.Managers
 
                             if (ccureEvent != null)
                             {
-                                string lenelEventAcmsId = EventTypeIdentifier.ToACMSId(ccureEvent.ObjectID);
+                                string ccureEventAcmsId = EventTypeIdentifier.ToACMSId(ccureEvent.ObjectID);
 
                                 //add this property, even though theoretically we should not need it
                                 properties.Add(new Calbevia.ACMServer.Plugins.ACMSProperty
@@ -372,10 +372,10 @@ namespace CCure9kAcmServerPlugin.Managers
 
                                 var evt = new Calbevia.ACMServer.Plugins.ACMSEvent
                                 {
-                                    EventTypeId = lenelEventAcmsId,
+                                    EventTypeId = ccureEventAcmsId,
                                     Message = $"CCure Event \"{ccureEvent.Name}\" was activated",
                                     LocalTimeStamp = eventTime.ToLocalTime(),
-                                    Id = lenelEventAcmsId,
+                                    Id = ccureEventAcmsId,
                                     Properties = properties,
                                     SourceOperationableInstanceId = sourceOperationableId,
                                     Reason = null,
@@ -395,7 +395,7 @@ namespace CCure9kAcmServerPlugin.Managers
                             if (ccureEvent != null)
                             {
                                 var eventType = new EventTypeIdentifier(ccureEvent.ObjectID);
-                                string lenelEventAcmsId = eventType.ToACMSId();
+                                string ccureEventAcmsId = eventType.ToACMSId();
 
                                 //journal events are not in scope as alarms since the start/stop will cover them and also use state
                                 if (!eventType.IsJournalEvent && eventType.CCureXFEventObjectID.HasValue)
@@ -404,8 +404,8 @@ namespace CCure9kAcmServerPlugin.Managers
                                     //acknowledge
                                     var alarm = new Calbevia.ACMServer.Plugins.ACMSAlarm
                                     {
-                                        ExternalEventTypeId = lenelEventAcmsId,
-                                        ExternalEventId = lenelEventAcmsId,
+                                        ExternalEventTypeId = ccureEventAcmsId,
+                                        ExternalEventId = ccureEventAcmsId,
                                         Id = Guid.NewGuid(),
                                         StateId = Calbevia.ACMServer.Plugins.ACMSAlarmState.Acknowledged
                                     };

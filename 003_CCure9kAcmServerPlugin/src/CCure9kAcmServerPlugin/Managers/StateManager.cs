@@ -119,16 +119,16 @@ namespace CCure9kAcmServerPlugin.Managers
             await Task.Delay(TimeSpan.FromSeconds(45)); // give some time for the system to startup and not throttle the State Poller
 
             Logger.Info($"Device State Polling: Task is now running!");
-            uint pollingFrequency = 10;
+            uint pollingIntervalSeconds = 10;
 
             do
             {
                 try
                 {
-                    Logger.Trace($"PollStatesAsync - Waiting for {pollingFrequency} seconds...");
+                    Logger.Trace($"PollStatesAsync - Waiting for {pollingIntervalSeconds} seconds...");
 
                     // Allow server to fully initialize before starting polling loop
-                    await Task.Delay(TimeSpan.FromSeconds(pollingFrequency), ct);
+                    await Task.Delay(TimeSpan.FromSeconds(pollingIntervalSeconds), ct);
                     Logger.Trace("PollStatesAsync - Begin of polling loop.");
                     ct.ThrowIfCancellationRequested();
 
@@ -143,7 +143,7 @@ namespace CCure9kAcmServerPlugin.Managers
 
                             // Step #1: Retreive the latest configured frequency for state polling
                             Logger.Trace("PollStatesAsync - Step #1: Retreive the latest configured frequency for state polling");
-                            pollingFrequency = _system.Properties?.StatePollingIntervalSeconds ?? pollingFrequency;
+                            pollingIntervalSeconds = _system.Properties?.StatePollingIntervalSeconds ?? pollingIntervalSeconds;
 
                             // Step #2: Poll states from CCure
                             Logger.Trace("PollStatesAsync - Step #2: Poll states from CCure");
@@ -314,21 +314,21 @@ namespace CCure9kAcmServerPlugin.Managers
             psc.StateTypeIdsToRemove = psc.StateTypeIdsToRemove ?? Enumerable.Empty<string>();
 
             // Process inheritance
-            List<string> childStates = new List<string>();
-            if (_stateCache.PartialUpdateStateIds(psc.UnitId, psc.StateTypeIdsToAdd, psc.StateTypeIdsToRemove, eventTimestamp, childStates))
+            List<string> unitStates = new List<string>();
+            if (_stateCache.PartialUpdateStateIds(psc.UnitId, psc.StateTypeIdsToAdd, psc.StateTypeIdsToRemove, eventTimestamp, unitStates))
             {
                 ACMSState acmsState = new ACMSState()
                 {
                     OperationableInstanceId = psc.UnitId,
-                    IconKey = StateIconKeyProvider.GetIconKey(psc.UnitTypeId, childStates),
-                    StateTypeIds = childStates?.OrderBy(s => s)
+                    IconKey = StateIconKeyProvider.GetIconKey(psc.UnitTypeId, unitStates),
+                    StateTypeIds = unitStates?.OrderBy(s => s)
                 };
                 ACMSSystemEvents.FireStatesChanged(_system, acmsState);
                 Logger.Debug(() => $"StateManager.ProcessPartialStateChange: {Environment.NewLine}{psc.ToPrint()}{Environment.NewLine}{acmsState.ToPrint()}");
 
                 if (simulateOpenClose)
                 {
-                    _openCloseAnimationManager.HandleAnimation(psc.UnitId, childStates);
+                    _openCloseAnimationManager.HandleAnimation(psc.UnitId, unitStates);
                 }
 
                 // Handle inheritance for child objects
