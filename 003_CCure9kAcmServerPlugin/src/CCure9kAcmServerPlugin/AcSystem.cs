@@ -177,7 +177,7 @@ namespace CCure9kAcmServerPlugin
 
             if (service != null)
             {
-                if (e.Alarm.StateId == 4)
+                if (e.Alarm.StateId == ACMSAlarmState.Acknowledged)
                 {
 
                     EventTypeIdentifier eventTypeIdentifier = EventTypeIdentifier.FromACMSId(e.Alarm?.ExternalEventTypeId);

@@ -206,7 +206,7 @@ namespace CCure9kAcmServerPlugin
                         .Select(s => new ACMSIcon(Id,
                                                   GetIconKeyFromResourceName(s),
                                                   GetMediaTypeFromResourceName(s),
-                                                  () => GetIconByKey(s))).AsEnumerable<ACMSIcon>();
+                                                  () => GetIconByKey(s)));
                 }
 
                 Logger.Trace("Plugin.Icons : {0} icons returned", m_Icons == null ? 0 : m_Icons.Count());

@@ -10,7 +10,7 @@ using System.Reflection;
 
 namespace CCure9kAcmServerPlugin
 {
-    [ACMSPluginInfoAttribute("1.0.0.0", "Tyco", "Tyco", "0582f224-f517-472c-86b3-934c99fb6efb", "Tyco")]
+    [ACMSPluginInfo("1.0.0.0", "Tyco", "Tyco", "0582f224-f517-472c-86b3-934c99fb6efb", "Tyco")]
     public class PluginContainer : IACMSPluginContainer
     {
         #region Private Fields

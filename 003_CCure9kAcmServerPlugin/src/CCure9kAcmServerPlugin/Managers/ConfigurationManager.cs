@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using DNLogging = Calbevia.DotNet.Logging;
 using CCure9kAcmServerPlugin.Configuration;
-using System.IO.Ports;
 using VideoOS.CCure9k.Client;
 using System.Threading;
 using System.Collections;
