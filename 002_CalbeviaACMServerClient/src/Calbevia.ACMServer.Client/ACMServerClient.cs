@@ -461,11 +461,11 @@ namespace Calbevia.ACMServer.Client
         if (!response.IsSuccessStatusCode)
         {
           // Handle exception thrown on server side
-          var ex_data = await response.Content.ReadAsAsync<ACMSExceptionData>()
+          var exceptionData = await response.Content.ReadAsAsync<ACMSExceptionData>()
                                               .ConfigureAwait(false);
 
           var strMsg = $"A server-side error occurred while communicating with the ACM Server ({strMethodName})."; 
-          var ex = ex_data?.ToException(strMethodName) ?? new ACMServerSideException(null, strMsg);
+          var ex = exceptionData?.ToException(strMethodName) ?? new ACMServerSideException(null, strMsg);
 
           // Log
           Logger.Error(strMsg, ex);

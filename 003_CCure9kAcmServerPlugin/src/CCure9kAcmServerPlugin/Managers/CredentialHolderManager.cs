@@ -40,12 +40,12 @@ namespace CCure9kAcmServerPlugin.Managers
                 var match = results?.Count > 0 ? results[0] : null;
                 if (match != null)
                 {
-                    var image_bits = match.PrimaryPortraitFullImage;
+                    var imageBytes = match.PrimaryPortraitFullImage;
                     image = new ACMSImage(
                         _system.Id,
                         imageKey,
                         "image/jpg",
-                        () => image_bits == null ? null : new MemoryStream(image_bits)
+                        () => imageBytes == null ? null : new MemoryStream(imageBytes)
                     );
                 }
             }
@@ -110,8 +110,8 @@ namespace CCure9kAcmServerPlugin.Managers
                         TypeFullName = "SoftwareHouse.NextGen.Common.SecurityObjects.Credential"
                     };
                     queryParams.AddEqualsClause("PersonnelID", person.ObjectID.ToString());
-                    var _credentials = await _system.CCureWebClient?.QueryObjectsAsync<CCureCredential>(queryParams);
-                    credentialHolder.AppendProperties(_credentials);
+                    var credentials = await _system.CCureWebClient?.QueryObjectsAsync<CCureCredential>(queryParams);
+                    credentialHolder.AppendProperties(credentials);
                 }
                 catch (Exception e)
                 {
@@ -144,9 +144,9 @@ namespace CCure9kAcmServerPlugin.Managers
                             TypeFullName = "SoftwareHouse.CrossFire.Common.Objects.Operator"
                         };
                         queryParams.AddEqualsClause("ObjectID", person.OperatorID.ToString());
-                        var _operators = await _system.CCureWebClient?.QueryObjectsAsync<CCureOperator>(queryParams);
-                        CCureOperator _operator = _operators.FirstOrDefault();
-                        credentialHolder.AppendProperties(_operator);
+                        var operators = await _system.CCureWebClient?.QueryObjectsAsync<CCureOperator>(queryParams);
+                        CCureOperator ccureOperator = operators.FirstOrDefault();
+                        credentialHolder.AppendProperties(ccureOperator);
                     }
                 }
                 catch (Exception e)
