@@ -25,6 +25,18 @@ namespace VideoOS.CCure9k.Client.Tests
         }
 
         [Fact]
+        public void ToPrintWritesNestedAdditionalProperties()
+        {
+            var door = Newtonsoft.Json.JsonConvert.DeserializeObject<CCureObject>("{\"ObjectID\":20,\"Note\":\"side\",\"Extra\":{\"A\":1},\"Tags\":[1,2]}");
+
+            string printed = door.ToPrint();
+
+            Assert.Contains("Note = side", printed);
+            Assert.Contains("Extra = {\"A\":1}", printed);
+            Assert.Contains("Tags = [1,2]", printed);
+        }
+
+        [Fact]
         public void NotificationReadsItsXmlMessage()
         {
             var admitted = new CCureNotification {

@@ -81,7 +81,7 @@ namespace VideoOS.CCure9k.Client.Model
                 output.AppendLine("\tAdditionalProperties:");
                 foreach (KeyValuePair<string, JToken> keyValuePair in AdditionalProperties)
                 {
-                    string value = GetAdditionalPropertyValue<string>(keyValuePair.Key);
+                    string value = keyValuePair.Value is JValue ? GetAdditionalPropertyValue<string>(keyValuePair.Key) : keyValuePair.Value?.ToString(Formatting.None);
                     output.AppendLine("\t\t" + keyValuePair.Key + " = " + value);
                 }
             }
