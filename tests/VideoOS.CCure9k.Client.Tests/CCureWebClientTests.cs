@@ -53,6 +53,18 @@ namespace VideoOS.CCure9k.Client.Tests
             Assert.Contains("InReaderID", await client.GetSchemaAsync(CCureObjectTypes.Door));
         }
 
+        [Fact]
+        public async Task ReadsTheVersionAtSignInWhenCCureWasUnreachableAtFirst()
+        {
+            var gone = await VictorWebServiceHost.StartAsync();
+            await gone.DisposeAsync();
+            using var client = gone.CreateClient(); // nothing answers on its port yet
+
+            await using var host = await VictorWebServiceHost.StartAsync(VictorWebServiceHost.V2, gone.Port);
+            await client.LoginAsync();
+            Assert.True(client.IsAPIv2);
+        }
+
         [Theory]
         [InlineData(VictorWebServiceHost.V1)]
         [InlineData(VictorWebServiceHost.V2)]

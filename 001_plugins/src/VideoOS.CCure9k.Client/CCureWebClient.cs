@@ -83,6 +83,7 @@ namespace VideoOS.CCure9k.Client
                 verDict.TryGetValue("webServiceVersion", out string ver);
                 _webServiceVersion = Version.Parse(ver);
             } catch (Exception E) {
+                Logger.Warn(E, "CCureWebClient: The web service version could not be read; it is read again at the next login.");
                 _webServiceVersion = Version.Parse("0.0.0000.0000");
             }
         }
@@ -185,6 +186,16 @@ namespace VideoOS.CCure9k.Client
                                                                                              } else {
                                                                                                  ret.Token = contentAsString;
                                                                                                  ret.SessionID = resp.Headers.FirstOrDefault(h => h.Key == "session-id").Value?.FirstOrDefault();
+
+                                                                                                 if (_webServiceVersion.Major == 0) {
+                                                                                                     // The version could not be read when this client was made: read it again now that CCure answers
+                                                                                                     try {
+                                                                                                         (await GetVersionsAsync()).TryGetValue("webServiceVersion", out string ver);
+                                                                                                         _webServiceVersion = Version.Parse(ver);
+                                                                                                     } catch (Exception E) {
+                                                                                                         Logger.Warn(E, "CCureWebClient: The web service version could not be read; the API v1 calls are used.");
+                                                                                                     }
+                                                                                                 }
 
                                                                                                  var oldLoginData = this._loginData;
                                                                                                  this._loginData = ret;
