@@ -67,6 +67,19 @@ namespace VideoOS.CCure9k.Client.Tests
             Assert.NotNull(notification.TimeStamp);
         }
 
+        [Fact]
+        public async Task AListenerThatCannotRegisterIsNotShownConnected()
+        {
+            await using var host = await VictorWebServiceHost.StartAsync();
+            using var client = host.CreateClient();
+            await client.LoginAsync();
+            await client.StartListeningForEventsAsync();
+
+            host.Refuse = request => request.Path.Value.EndsWith("/signalr/send") ? 500 : null; // the registrations fail
+            await Assert.ThrowsAnyAsync<Exception>(() => client.StartListeningForEventsAsync());
+            Assert.False(client.IsConnected); // neither hub is left running, so the keep-alive signs in again
+        }
+
         internal static async Task<T> Next<T>(Action<EventHandler<T>> subscribe)
         {
             var received = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -660,24 +660,31 @@ namespace VideoOS.CCure9k.Client
             this.m_evtProxy.On<object>("notifyJournal", this.FireOnNotifyJournal);
             this.m_evtProxy.On<object>("notifyMessages", this.FireOnNotifyMessages);
 
-            await hub.Start();
+            try {
+                await hub.Start();
 
-            this.m_hubConnection = hub;
+                this.m_hubConnection = hub;
 
-            var signalrRegisterReply = new List<Task>();
-            signalrRegisterReply.Add(m_evtProxy.Invoke("registerNotifications", loginData.Token, loginData.SessionID));
-            signalrRegisterReply.Add(m_evtProxy.Invoke("journalNotifications", loginData.Token, loginData.SessionID));
-            if (this._signalRObjectTypes != null) {
-                foreach (var objectType in _signalRObjectTypes) {
-                    signalrRegisterReply.Add(m_evtProxy.Invoke("objectNotifications", loginData.Token, loginData.SessionID, objectType));
+                var signalrRegisterReply = new List<Task>();
+                signalrRegisterReply.Add(m_evtProxy.Invoke("registerNotifications", loginData.Token, loginData.SessionID));
+                signalrRegisterReply.Add(m_evtProxy.Invoke("journalNotifications", loginData.Token, loginData.SessionID));
+                if (this._signalRObjectTypes != null) {
+                    foreach (var objectType in _signalRObjectTypes) {
+                        signalrRegisterReply.Add(m_evtProxy.Invoke("objectNotifications", loginData.Token, loginData.SessionID, objectType));
+                    }
                 }
+
+                await Task.WhenAll(signalrRegisterReply);
+            } catch {
+                // A hub that could not start or register is of no use
+                hub.Stop();
+                hub.Dispose();
+                throw;
+            } finally {
+                // All signalr registrations have been done (or failed), we will now destroy the old hub instance.
+                oToDestroy?.Stop();
+                oToDestroy?.Dispose();
             }
-
-            await Task.WhenAll(signalrRegisterReply);
-
-            // All signalr registrations have been done, we will now destroy the old hub instance.
-            oToDestroy?.Stop();
-            oToDestroy?.Dispose();
 #pragma warning restore IDE0017 // Simplify object initialization
         }
 
