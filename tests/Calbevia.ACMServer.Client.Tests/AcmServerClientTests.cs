@@ -57,6 +57,7 @@ namespace Calbevia.ACMServer.Client.Tests
 
             Assert.Equal(11, (await client.PluginGetIcons()).Count());
             var icon = (await client.PluginGetIcons(plugin.Id)).First(i => i.Key == "Event.png");
+            Assert.Null(icon.Icon); // a listed icon carries no image: it is read by its key
             using (var stream = await client.PluginGetIconById(plugin.Id, icon.Key))
             {
                 Assert.Equal(0x89, stream.ReadByte()); // a PNG

@@ -63,7 +63,7 @@ namespace Calbevia.ACMServer.Plugins
         {
             get
             {
-                return m_actGetIconStream();
+                return m_actGetIconStream?.Invoke();
             }
         }
     }
