@@ -93,8 +93,9 @@ namespace Calbevia.ACMServer.Client.Tests
             await client.SystemCancelFetchConfiguration(systemId);
 
             var personalized = Next<ACMSFetchPersonalizedConfigurationStatusChangedEventArgs>(h => client.OnFetchPersonalizedConfigurationStatusChanged += h, s => s.Configuration != null);
-            Assert.True(await client.SystemStartFetchPersonalizedConfiguration(systemId, "operator", "operator-pass", "1"));
-            Assert.Equal("operator", (await personalized).UserName);
+            Assert.True(await client.SystemStartFetchPersonalizedConfiguration(systemId, "operator", "operator-pass", "1.0.0+build 5"));
+            var personalizedStatus = await personalized;
+            Assert.Equal(("operator", "1.0.0+build 5"), (personalizedStatus.UserName, personalizedStatus.ConfigVersion));
             await client.SystemCancelFetchPersonalizedConfiguration(systemId, "operator");
 
             await client.OperationableInstanceEnabledStateChanged(systemId, new[] { Tuple.Create(FrontDoor, false) });

@@ -1019,7 +1019,7 @@ namespace Calbevia.ACMServer.Client
       try
       {
         var request = new ACMSFetchRequest(username, password, DateTime.UtcNow);
-        var resp = await CallWebAPI(RestVerb.POST, $"{SYSTEMS_RESOURCE}/{key.ToString()}/StartFetchPersonalizedConfiguration?configVersion={configVersion}", request, strMethodName: nameof(SystemStartFetchPersonalizedConfiguration))
+        var resp = await CallWebAPI(RestVerb.POST, $"{SYSTEMS_RESOURCE}/{key.ToString()}/StartFetchPersonalizedConfiguration?configVersion={UriEncoding.EncodeUriParameter(configVersion)}", request, strMethodName: nameof(SystemStartFetchPersonalizedConfiguration))
                   .ConfigureAwait(false);
 
         return await resp.Content.ReadAsAsync<bool>().ConfigureAwait(false);
