@@ -242,6 +242,7 @@ namespace Calbevia.ACMServer.Client
       return (fStateChanged ? stateNewState : curState);
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)] // one polling loop, even when systems are created at the same time
     public void StartPolling()
     {
       if (!this.IsPolling)
@@ -1384,6 +1385,7 @@ namespace Calbevia.ACMServer.Client
     //-------
     // Hub
     //
+    [MethodImpl(MethodImplOptions.Synchronized)] // one hub connection, even when a system is created while the polling loop restarts the hub
     void StartSignalR(string baseUri)
     {
       if (this.StartEventing)
