@@ -358,7 +358,7 @@ namespace CCure9kAcmServerPlugin.Managers
                                             StateTypeIds = propagatedStates?.OrderBy(s => s)
                                         };
                                         ACMSSystemEvents.FireStatesChanged(_system, propACMSState);
-                                        Logger.Debug(() => $"StateManager.ProcessPartialStateChange: {Environment.NewLine}{psc.ToPrint()}{Environment.NewLine}{acmsState.ToPrint()}");
+                                        Logger.Debug(() => $"StateManager.ProcessPartialStateChange: {Environment.NewLine}{psc.ToPrint()}{Environment.NewLine}{propACMSState.ToPrint()}");
                                     }
                                 }
                             }
