@@ -191,8 +191,15 @@ namespace CCure9kAcmServerPlugin
 
                         Task.Run(async () =>
                         {
-                            await service.ExecuteActionAsync("SoftwareHouse.CrossFire.Common.Actions.AckEvent",
-                                eventBody);
+                            try
+                            {
+                                await service.ExecuteActionAsync("SoftwareHouse.CrossFire.Common.Actions.AckEvent",
+                                    eventBody);
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.Error(ex, "AcSystem.AlarmChanged() - The CCure event could not be acknowledged.");
+                            }
                         });
                     }
                     else
