@@ -9,7 +9,7 @@ namespace CCure9kAcmServerPlugin.Configuration
     /// <summary>
     /// One fetch of the configuration: its task, cancellation and credentials. It reports the progress, an error or the ready
     /// configuration to the host through ACMSSystemEvents, plain or personalized; after an error or the configuration, or once
-    /// cancelled, it reports nothing more, and a cancelled fetch stops at its next progress.
+    /// cancelled (a cancel reports its error first), it reports nothing more, and a cancelled fetch stops at its next progress.
     /// </summary>
     public class FetchConfigContext
     {

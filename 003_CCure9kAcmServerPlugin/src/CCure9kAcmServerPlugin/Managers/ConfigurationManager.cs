@@ -47,8 +47,8 @@ namespace CCure9kAcmServerPlugin.Managers
                 {
                     Logger.Info("AcSystem.CancelFetchConfiguration({0}) - Cancelling task...", userName);
 
-                    context.CancellationTokenSource?.Cancel(false);                    
                     context.OnError("FetchConfiguration cancelled.");
+                    context.CancellationTokenSource?.Cancel(false);                    
                     context.FetchTask.Wait();
                     
                     Logger.Info("AcSystem.CancelFetchConfiguration({0}) - Cancelled task.", userName);
