@@ -56,20 +56,37 @@ namespace CCure9kAcmServerPlugin.Tests
             host.System.SetProperties(PluginHost.Properties(host.CCure.Port));
             host.Clear();
             // The fetch is cancelled from another thread while it reports its first progress.
+            // Before it ends, a new fetch for the same user starts; that one is cancelled once the old one has ended.
+            Task cancelOld = null;
+            Action<ACMSSystem, ACMSFetchPersonalizedConfigurationStatusChangedEventArgs> cancelNewOnProgress = null;
+            cancelNewOnProgress = (system, status) =>
+            {
+                if (system == host.System && status.Progress > 0)
+                {
+                    ACMSSystemEvents.FetchPersonalizedConfigurationStatusChanged -= cancelNewOnProgress;
+                    cancelOld.Wait();
+                    Task.Run(() => host.System.ConfigurationManager.CancelFetchPersonalizedConfiguration(VictorWebServiceHost.UserName));
+                    host.Next<ACMSFetchPersonalizedConfigurationStatusChangedEventArgs>(s => !string.IsNullOrEmpty(s.ErrorMessage)).Wait();
+                }
+            };
             Action<ACMSSystem, ACMSFetchConfigurationStatusChangedEventArgs> cancelOnProgress = null;
             cancelOnProgress = (system, status) =>
             {
                 if (system == host.System && status.Progress > 0)
                 {
                     ACMSSystemEvents.FetchConfigurationStatusChanged -= cancelOnProgress;
-                    Task.Run(() => host.System.ConfigurationManager.CancelFetchConfiguration());
+                    cancelOld = Task.Run(() => host.System.ConfigurationManager.CancelFetchConfiguration());
                     host.Next<ACMSFetchConfigurationStatusChangedEventArgs>(s => !string.IsNullOrEmpty(s.ErrorMessage)).Wait();
+                    ACMSSystemEvents.FetchPersonalizedConfigurationStatusChanged += cancelNewOnProgress;
+                    host.System.ConfigurationManager.StartFetchPersonalizedConfiguration(VictorWebServiceHost.UserName, VictorWebServiceHost.Password, null, DateTime.UtcNow);
+                    host.Next<ACMSFetchPersonalizedConfigurationStatusChangedEventArgs>(s => true).Wait();
                 }
             };
             ACMSSystemEvents.FetchConfigurationStatusChanged += cancelOnProgress;
             host.System.ConfigurationManager.StartFetchConfiguration(DateTime.UtcNow);
             var cancelled = await host.Next<ACMSFetchConfigurationStatusChangedEventArgs>(s => !string.IsNullOrEmpty(s.ErrorMessage));
             Assert.Equal("FetchConfiguration cancelled.", cancelled.ErrorMessage);
+            Assert.Equal("FetchConfiguration cancelled.", (await host.Next<ACMSFetchPersonalizedConfigurationStatusChangedEventArgs>(s => !string.IsNullOrEmpty(s.ErrorMessage), 30)).ErrorMessage);
             await Task.Delay(500);
             Assert.DoesNotContain(host.Reports<ACMSFetchConfigurationStatusChangedEventArgs>(), s => s.Configuration != null);
         }

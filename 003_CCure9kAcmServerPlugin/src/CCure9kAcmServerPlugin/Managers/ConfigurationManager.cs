@@ -176,7 +176,11 @@ namespace CCure9kAcmServerPlugin.Managers
             {
                 lock (_fetchConfigContexts)
                 {
-                    _fetchConfigContexts.Remove(context.Username);
+                    // A newer fetch for the same user may have taken this one's place: leave it to be cancelled
+                    if (_fetchConfigContexts.TryGetValue(context.Username, out var registered) && registered == context)
+                    {
+                        _fetchConfigContexts.Remove(context.Username);
+                    }
                 }
             }
         }
